@@ -58,7 +58,7 @@ public sealed class AnalyticsOrchestrator
 
         // Refresh observed cycles (supplemental derivation — does not modify OEE).
         foreach (var m in target)
-            _cycles.RebuildCyclesForMachine(m.Id, from, to, shiftScoped: true);
+            _cycles.RebuildCyclesForMachine(m.Id, from, to, persist: true);
 
         var benchmarks = _benchmarks.BuildShop(target, from, to);
         var waste = _waste.Detect(target, from, to);
@@ -92,12 +92,12 @@ public sealed class AnalyticsOrchestrator
             Mode = modeLabel,
             Running = target.Count(m => m.CurrentState == MachineState.Running),
             Idle = target.Count(m => m.CurrentState is MachineState.Idle or MachineState.Hold),
-            Down = target.Count(m => m.CurrentState is MachineState.Unknown or MachineState.Fault or MachineState.Disconnected),
+            Down = target.Count(m => m.CurrentState is MachineState.Unknown or MachineState.Stopped or MachineState.Offline),
             Alarm = target.Count(m => m.CurrentState == MachineState.Alarm),
             ShopOee = shopOeeSamples.Count == 0 ? null : shopOeeSamples.Average(),
             TodayRecoverableMinutes = oppAll.Take(5).Sum(o => o.PotentialMinutesPerDay),
             TopOpportunities = oppAll.Take(8).ToList(),
-            CurrentlyDown = target.Where(m => m.CurrentState is MachineState.Unknown or MachineState.Fault or MachineState.Disconnected).ToList(),
+            CurrentlyDown = target.Where(m => m.CurrentState is MachineState.Unknown or MachineState.Stopped or MachineState.Offline).ToList(),
             CurrentlyIdle = target.Where(m => m.CurrentState is MachineState.Idle or MachineState.Hold).ToList(),
             PerformanceOutliers = benchmarks.Where(b => b.GapVsBestPercent >= 10).Take(8).ToList(),
             RecurringProblems = waste.Where(w => w.Frequency >= 3).Take(8).ToList(),

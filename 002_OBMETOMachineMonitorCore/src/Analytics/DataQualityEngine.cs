@@ -33,7 +33,7 @@ public sealed class DataQualityEngine
             if (!string.IsNullOrWhiteSpace(m.LastError))
                 issues.Add(Issue(m, "COLLECT_ERROR", m.LastError!));
 
-            if (m.CurrentState == MachineRunState.Offline)
+            if (m.CurrentState == MachineState.Offline)
                 issues.Add(Issue(m, "DISCONNECT", "Machine marked Offline — OEE for this period may be incomplete."));
         }
 

@@ -33,7 +33,7 @@ public static class ShopHealthEvaluator
             ? (int?)null
             : (int)Math.Round(scorecards.Average(s => s.Overall));
         // Only observed opportunities worth at least 20 minutes per day count toward escalation.
-        var highOpp = opportunities.Count(o => o.Confidence == DataProvenance.Observed && o.PotentialMinutesPerDay >= 20);
+        var highOpp = opportunities.Count(o => o.Provenance == DataProvenance.Observed && o.PotentialMinutesPerDay >= 20);
 
         var drivers = new List<string>();
         var status = ShopHealthStatus.Healthy;

@@ -36,7 +36,7 @@ public sealed class AlertEngine
 
         // The first idle evaluation only starts the timer; once past the threshold, every later
         // evaluation inserts another EXCESSIVE_IDLE alert until the state changes.
-        if (state is MachineState.Idle or MachineState.Stop or MachineState.Hold)
+        if (state is MachineState.Idle or MachineState.Stopped or MachineState.Hold)
         {
             if (!_idleSince.ContainsKey(machine.Id))
                 _idleSince[machine.Id] = ts;

@@ -5,11 +5,6 @@ namespace OBMETO.MachineMonitor.Core.Integrations;
 /// <summary>
 /// Optional external data sources.
 /// </summary>
-public interface IJobSource
-{
-    Task<IReadOnlyList<ProductionOrder>> GetOpenJobsAsync(CancellationToken ct = default);
-}
-
 public interface IProductMasterSource
 {
     /// <summary>
@@ -25,19 +20,4 @@ public interface IDeliveryScheduleSource
     /// DateTimeOffset keeps each due date's UTC offset with it.
     /// </summary>
     Task<IReadOnlyList<(string PartNumber, DateTimeOffset DueAt)>> GetDueDatesAsync(CancellationToken ct = default);
-}
-
-public interface IProgramAnalysisService
-{
-    bool CanAnalyze(string programName, string programText);
-
-    ProgramAnalysisResult Analyze(string programName, string programText);
-}
-
-public interface IToolingIntelligence
-{
-    /// <summary>
-    /// Describes which tool-condition signals are available from the observed data keys.
-    /// </summary>
-    IReadOnlyList<string> DescribeAvailableSignals(IEnumerable<string> observedKeys);
 }

@@ -3,6 +3,26 @@ using OBMETO.MachineMonitor.Core.MtConnect;
 
 namespace OBMETO.MachineMonitor.Core.Intelligence;
 
+public interface IInsightEngine
+{
+    /// <summary>
+    /// current is optional and defaults to null.
+    /// </summary>
+    Task<InsightReport> AnalyzeProbeAsync(MtConnectProbeResult probe, MtConnectCurrentResult? current = null, CancellationToken ct = default);
+}
+
+/// <summary>
+/// Extends IInsightEngine, so every implementation must also analyse single probe results.
+/// </summary>
+public interface IObmetoIntelligenceService : IInsightEngine
+{
+    bool IsAvailable { get; }
+
+    string StatusMessage { get; }
+
+    Task<InsightReport> AnalyzeShopAsync(CancellationToken ct = default);
+}
+
 /// <summary>
 /// Produces rule-based insight reports behind the Intelligence license feature, then optionally
 /// prepends an AI narrative; an AI failure never loses the rule-based insights.
@@ -97,7 +117,7 @@ public sealed class ObmetoIntelligenceService : IObmetoIntelligenceService, IIns
         }
 
         // At most ten unacknowledged alerts are fetched, so the count shown never exceeds ten.
-        var alerts = _db.GetAlerts(10, unacknowledgedOnly: true);
+        var alerts = _db.GetAlerts(10, activeOnly: true);
         if (alerts.Count > 0)
         {
             insights.Add(new Insight

@@ -12,7 +12,7 @@ public static class MtConnectDiagnostics
     private const string NoEndpointGuidance =
         "OBMETO could not connect to an MTConnect endpoint at the address provided.\nCheck:\n- IP address\n- Port\n- Path\n- Network connectivity\n- Firewall rules\n- MTConnect Agent availability\n- Machine-side configuration\nOBMETO does not modify CNC controller settings.";
 
-    public static string BuildEndpoint(string hostOrUrl, int port, string path)
+    public static string BuildEndpoint(string hostOrUrl, int port, string? path)
     {
         hostOrUrl = hostOrUrl.Trim();
         path = (path ?? "").Trim();

@@ -53,13 +53,12 @@ public static class ReportBuilder
             EmptyMessage = emptyMessage,
             Disclaimers = DisclaimersFor(kind, snap),
             Footer = "OBMETO Machine Monitor — Northwind Machining Group",
+            // When data is insufficient, none of the per-kind builders run. The document then holds
+            // exactly one "Status" section carrying the empty message.
+            Sections = insufficient
+                ? [EmptySection(emptyMessage)]
+                : BuildSections(snap, kind, machines, machineId),
         };
-
-        // When data is insufficient, none of the per-kind builders run. The document then holds
-        // exactly one "Status" section carrying the empty message.
-        document.Sections = insufficient
-            ? [EmptySection(emptyMessage)]
-            : BuildSections(snap, kind, machines, machineId);
 
         return document;
     }
@@ -356,7 +355,7 @@ public static class ReportBuilder
     {
         // Pareto and daily rows keep the snapshot's order. Days are formatted invariantly as
         // yyyy-MM-dd, for example 2024-03-05.
-        var pareto = snap.DowntimePareto.Select(p => (IReadOnlyList<string>)new[] { p.Category, Min(p.Minutes) }).ToList();
+        var pareto = snap.DowntimePareto.Select(p => (IReadOnlyList<string>)new[] { p.Reason, Min(p.Minutes) }).ToList();
         var byDay = snap.DowntimeByDay.Select(d => (IReadOnlyList<string>)new[]
         {
             d.Day.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture),

@@ -108,7 +108,7 @@ public sealed class ShopService : IDisposable
             // Executive and AI summary reports need the Intelligence feature. Without it the
             // schedule is still marked as run, so it is skipped for this period instead of being
             // picked up again 45 seconds later.
-            if ((schedule.Kind is ReportKind.Executive or ReportKind.AiReportSummary) &&
+            if ((schedule.Kind is ReportKind.Executive or ReportKind.Intelligence) &&
                 !License.HasFeature(LicenseFeatures.Intelligence))
             {
                 ReportSchedules.MarkRan(schedule.Id);
@@ -230,9 +230,9 @@ public sealed class ShopService : IDisposable
         var idle = activeMachines.Count(m => m.CurrentState is MachineState.Idle or MachineState.Hold);
         var alarm = activeMachines.Count(m => m.CurrentState == MachineState.Alarm);
         var offline = activeMachines.Count(m => m.CurrentState == MachineState.Offline);
-        // Down counts Other, Alarm and Offline, so it overlaps the Alarm and Offline counts and
+        // Down counts Unknown, Stopped, Alarm and Offline, so it overlaps the Alarm and Offline counts and
         // includes states that no other bucket counts. Idle includes Hold.
-        var down = activeMachines.Count(m => m.CurrentState is MachineState.Other or MachineState.Alarm or MachineState.Offline);
+        var down = activeMachines.Count(m => m.CurrentState is MachineState.Unknown or MachineState.Stopped or MachineState.Alarm or MachineState.Offline);
 
         var topDowntime = new List<(string Category, double Seconds)>();
         if (includeDowntimePareto && machineIds.Count > 0)

@@ -81,7 +81,7 @@ public static class DiagnosticsExport
         sb.AppendLine();
 
         sb.AppendLine("== Recent Alerts (20) ==");
-        foreach (var a in db.GetAlerts(20, includeResolved: false))
+        foreach (var a in db.GetAlerts(20, activeOnly: true))
         {
             sb.AppendLine($"- {a.TsUtc:u} [{a.Severity}] {a.AlertType}: {Sanitize(a.Message)}");
         }
