@@ -9,12 +9,10 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Media;
 using System.Windows.Threading;
-using OBMETO.MachineMonitor.Core.Dashboard;
 using OBMETO.MachineMonitor.Core.Domain;
 using OBMETO.MachineMonitor.Core.Intelligence;
 using OBMETO.MachineMonitor.Core.Licensing;
-using OBMETO.MachineMonitor.Core.MTConnect;
-using OBMETO.MachineMonitor.Core.Storage;
+using OBMETO.MachineMonitor.Core.MtConnect;
 using OBMETO.MachineMonitor.Core.UI;
 
 namespace OBMETO.MachineMonitor;
@@ -219,7 +217,7 @@ public partial class MainWindow : Window
         {
             mode = App.Shop.ShopModeLabel;
             collectorStatus = App.Shop.Collector.Status;
-            demoCount = App.Shop.Db.CountDemoMachines();
+            demoCount = App.Shop.Db.GetMachines().Count(m => m.IsDemo);
             machineCount = App.Shop.Db.CountMachines();
         }
         catch
@@ -342,7 +340,7 @@ public partial class MainWindow : Window
                 // Cleared before the await, so a heavy request made during the pass sets it again
                 // and the loop runs once more instead of dropping it.
                 _pendingHeavy = false;
-                await RefreshShopOnceAsync(includeHeavy).ConfigureAwait(true);
+                await RefreshShopAsync(includeHeavy).ConfigureAwait(true);
             } while (_refreshPending || _pendingHeavy);
         }
         catch (Exception ex)
@@ -358,77 +356,6 @@ public partial class MainWindow : Window
             if (_refreshPending || _pendingHeavy)
                 RequestShopRefresh(includeHeavy: _pendingHeavy);
         }
-    }
-
-    private sealed class ShopBoardData
-    {
-        public ShopSnapshot Snap = null!;
-        public List<MachineRecord> AllMachines = null!;
-        public Dictionary<string, MachineView> Prefs = null!;
-        public string? CollectorStatus;
-        public string? DemoLabel;
-        public List<AlertRecord>? Recent;
-        public List<DetailEvent>? DetailEvents;
-    }
-
-    private async Task RefreshShopOnceAsync(bool includeHeavy)
-    {
-        // Read on the UI thread before Task.Run, because the combo cannot be touched from the
-        // worker.
-        var sel = DetailMachineCombo.SelectedItem as MachineRecord;
-        // Database and snapshot work runs on the thread pool. Only UI objects are set in the
-        // dispatcher block below.
-        var board = await Task.Run(() =>
-        {
-            var snap = App.Shop.BuildSnapshot();
-            var all = App.Shop.Db.ListMachines(includeDemo: false);
-            var prefs = App.Shop.Db.ListMachineViews();
-            string? collector = null;
-            string? demoLabel = null;
-            List<AlertRecord>? recent = null;
-            List<DetailEvent>? detail = null;
-            if (includeHeavy)
-            {
-                collector = App.Shop.Collector.Status;
-                demoLabel = App.Shop.ShopModeLabel;
-                recent = App.Shop.Db.ListAlerts(onlyActive: false, limit: 200);
-                // Detail events are loaded only when a machine was selected as this pass began. If
-                // the selection changes before the results apply, ApplyLightShopSnapshot still
-                // shows them for the newly selected machine.
-                if (sel != null)
-                    detail = App.Shop.Db.RecentEvents(sel.Id, 300);
-            }
-            return new ShopBoardData
-            {
-                Snap = snap,
-                AllMachines = all,
-                Prefs = prefs,
-                CollectorStatus = collector,
-                DemoLabel = demoLabel,
-                Recent = recent,
-                DetailEvents = detail
-            };
-        });
-
-        await Dispatcher.InvokeAsync(() =>
-        {
-            // The time is stamped when the results are applied, not when the pass starts, so the
-            // 60-second window counts from the last completed heavy refresh.
-            if (includeHeavy)
-                _lastHeavyUtc = DateTimeOffset.UtcNow;
-
-            ApplyLightShopSnapshot(board);
-
-            if (!includeHeavy) return;
-
-            // Heavy-only fields are null after a light pass. These fallbacks read live values,
-            // which happens only on heavy passes.
-            DemoState.Update(board.DemoLabel ?? App.Shop.ShopModeLabel);
-            var collectorStatus = board.CollectorStatus ?? App.Shop.Collector.Status;
-            CollectorBadge.Text = UxCopy.CollectorFriendly(collectorStatus);
-            RecentList.ItemsSource = board.Recent ?? Array.Empty<AlertRecord>();
-            RefreshDemoChrome();
-        });
     }
 
     private void ApplyLightShopSnapshot(ShopBoardData board)
@@ -452,7 +379,7 @@ public partial class MainWindow : Window
         // Seconds are shown as minutes with one decimal place. For example, 150 is shown as 2.5
         // min.
         TopDowntimeList.ItemsSource = snap.TopDowntime
-            .Select(d => $"{d.State}: {d.Seconds / 60.0:0.0} min");
+            .Select(d => $"{d.Category}: {d.Seconds / 60.0:0.0} min");
 
         ShopAlertsList.ItemsSource = snap.ActiveAlerts
             .Select(a => FriendlyAlertCategory(a.AlertType) + ": " + a.Message);
@@ -471,7 +398,7 @@ public partial class MainWindow : Window
             if (NeedsAttentionText.Text is "" or "No data yet.")
             {
                 NeedsAttentionText.Text = snap.Machines
-                    .FirstOrDefault(m => m.CurrentState is MachineState.Down or MachineState.Alarm or MachineState.Offline)
+                    .FirstOrDefault(m => m.CurrentState is MachineState.Stopped or MachineState.Alarm or MachineState.Offline)
                     is { } needs
                     ? $"{needs.Name} · {needs.CurrentState.ToString().ToUpperInvariant()}"
                     : "All machines nominal";
@@ -495,8 +422,6 @@ public partial class MainWindow : Window
             ApplyDetailEvents(sel, detailEvents);
         }
 
-        // On light passes CollectorStatus is null, so the badge gets whatever CollectorFriendly
-        // returns for null until the next heavy pass.
         CollectorBadge.Text = UxCopy.CollectorFriendly(board.CollectorStatus);
     }
 }

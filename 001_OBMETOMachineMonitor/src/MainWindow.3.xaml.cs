@@ -7,11 +7,10 @@ using OBMETO.MachineMonitor.Core.Discovery;
 using OBMETO.MachineMonitor.Core.Analytics;
 using OBMETO.MachineMonitor.Core.Domain;
 using OBMETO.MachineMonitor.Core.Licensing;
-using OBMETO.MachineMonitor.Core.MTConnect;
+using OBMETO.MachineMonitor.Core.MtConnect;
 using OBMETO.MachineMonitor.Core.Reporting;
 using OBMETO.MachineMonitor.Core.UI;
 using Microsoft.Win32;
-using OBMETO.MachineMonitor.Core.Updates;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
@@ -50,10 +49,10 @@ public partial class MainWindow : Window
         TopOpportunityText.Text = period?.TopOpportunity is null ? "No data yet."
             : $"{period.TopOpportunity.Title} · {period.TopOpportunity.MachineName} · {period.TopOpportunity.PotentialMinutesPerDay:0.0} min/day";
         // Without a scored machine, this falls back to the first machine, in list order, that is
-        // offline, e-stopped or faulted.
+        // offline or in alarm.
         NeedsAttentionText.Text = period?.NeedsAttentionMachine is { } n
             ? $"{n.MachineName} · score {n.Overall}/100 · {n.BiggestIssue}"
-            : snap.Machines.FirstOrDefault(m => m.CurrentState is MachineState.Offline or MachineState.EmergencyStop or MachineState.Fault) is { } w
+            : snap.Machines.FirstOrDefault(m => m.CurrentState is MachineState.Offline or MachineState.Alarm) is { } w
                 ? $"{w.Name} · {w.CurrentState.ToString().ToUpperInvariant()}"
                 : "No data yet.";
 
@@ -139,9 +138,8 @@ public partial class MainWindow : Window
     private static Brush BrushFor(MachineState state) => state switch
     {
         MachineState.Running => new SolidColorBrush(Color.FromRgb(61, 220, 151)),
-        MachineState.Fault => new SolidColorBrush(Color.FromRgb(255, 90, 69)),
-        MachineState.Warning or MachineState.Alarm => new SolidColorBrush(Color.FromRgb(232, 163, 23)),
-        MachineState.EmergencyStop => new SolidColorBrush(Color.FromRgb(196, 92, 74)),
+        MachineState.Alarm => new SolidColorBrush(Color.FromRgb(255, 90, 69)),
+        MachineState.Hold => new SolidColorBrush(Color.FromRgb(232, 163, 23)),
         MachineState.Offline => new SolidColorBrush(Color.FromRgb(154, 163, 173)),
         _ => new SolidColorBrush(Color.FromRgb(242, 239, 232))
     };
@@ -149,7 +147,7 @@ public partial class MainWindow : Window
     private void RefreshDetail()
     {
         // The task is not awaited, so this returns before the detail view is filled in.
-        _ = RefreshDetailAsync();
+        _ = RefreshMachineDetailAnalyticsAsync();
     }
 
     private void ApplyDetailEvents(MachineRecord m, IReadOnlyList<MachineEventRecord> events)
@@ -171,7 +169,7 @@ public partial class MainWindow : Window
 
     private async void StartDemoShop_Click(object sender, RoutedEventArgs e)
     {
-        if (!RequireLicense(LicenseFeatures.AdvancedMonitoring)) return;
+        if (!RequireLicense(LicenseFeatures.Collect)) return;
         StatusText.Text = "Starting practice mode…";
         // ConfigureAwait(true) resumes on the UI thread, which the status and tab updates after
         // the await require.
@@ -185,7 +183,7 @@ public partial class MainWindow : Window
             // has been processed.
             Dispatcher.BeginInvoke(() =>
             {
-                RefreshInsightsPanel(forceRefresh: true);
+                RefreshInsightsPanel(force: true);
             });
             // Replaces the message from StartDemoShop on success. The raw message stays only when
             // nothing was added.
@@ -245,12 +243,12 @@ public partial class MainWindow : Window
         }).ToList();
         StatusText.Text = $"OEE recomputed for {rows.Count} period row(s).";
         Tabs.SelectedIndex = 1;
-        RefreshPerformance(forceRefresh: true);
+        RefreshPerformance(force: true);
     }
 
     private async void Scan_Click(object sender, RoutedEventArgs e)
     {
-        if (!RequireLicense(LicenseFeatures.DiscoveryScanning)) return;
+        if (!RequireLicense(LicenseFeatures.Discovery)) return;
         if (NicCombo.SelectedItem is not LocalNetworkInterface nic)
         {
             MessageBox.Show("Select a network interface.");

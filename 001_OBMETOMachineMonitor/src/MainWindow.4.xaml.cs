@@ -3,7 +3,6 @@ using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using OBMETO.MachineMonitor.Core.Licensing;
-using OBMETO.MachineMonitor.Services;
 using Microsoft.Win32;
 using System.Windows;
 using System.Windows.Controls;
@@ -156,7 +155,7 @@ public partial class MainWindow : Window
 
     /// <summary>
     /// Shared activation path for the button and any caller passing quietIfMissing, which only
-    /// suppresses the NoClaimCode failure; every other outcome still reports to the user.
+    /// suppresses the InvalidResponse failure; every other outcome still reports to the user.
     /// </summary>
     private async Task ActivateOnlineCoreAsync(string claim, bool quietIfMissing)
     {
@@ -195,25 +194,25 @@ public partial class MainWindow : Window
 
         // A quiet caller with no claim code gets no dialog, and the pending claim store is left
         // untouched.
-        if (quietIfMissing && result.Code == OnlineActivationCode.NoClaimCode)
+        if (quietIfMissing && result.Code == OnlineActivationCode.InvalidResponse)
         {
             return;
         }
 
         // Keep claim retryable after grace / verify failures
-        if (result.Code is OnlineActivationCode.GraceExpired or OnlineActivationCode.VerifyFailed)
+        if (result.Code is OnlineActivationCode.PastDue or OnlineActivationCode.NetworkError)
         {
             PendingClaimStore.Save(claim);
         }
-        else if (result.Code != OnlineActivationCode.LicenseMismatch)
+        else if (result.Code != OnlineActivationCode.LocalActivateFailed)
         {
-            // Any other failure drops the pending claim; LicenseMismatch is the one code that
+            // Any other failure drops the pending claim; LocalActivateFailed is the one code that
             // leaves the store as it was.
             PendingClaimStore.Take();
         }
 
         // Grace expiry and payment problems are shown as warnings, everything else as errors.
-        var image = result.Code is OnlineActivationCode.GraceExpired or OnlineActivationCode.PaymentRequired
+        var image = result.Code is OnlineActivationCode.PastDue or OnlineActivationCode.PaymentRequired
             ? MessageBoxImage.Warning
             : MessageBoxImage.Error;
 

@@ -1,8 +1,10 @@
 using System.Collections.Generic;
+using System.Linq;
 using System.Windows;
 using System.Windows.Media;
 using OBMETO.MachineMonitor.Core.Analytics;
 using OBMETO.MachineMonitor.Core.Domain;
+using OBMETO.MachineMonitor.Core.Services;
 using OBMETO.MachineMonitor.Core.UI;
 
 namespace OBMETO.MachineMonitor;
@@ -91,7 +93,31 @@ public partial class MainWindow : Window
         CommandCenterSnapshot? Intel,
         PeriodAnalyticsSnapshot? Period,
         IReadOnlyList<MachineEventRecord>? DetailEvents,
-        ViewPreferences Prefs);
+        ViewPreferences Prefs,
+        IReadOnlyList<AlertRecord>? Recent = null)
+    {
+        /// <summary>Every machine, demo rows included, in id order.</summary>
+        public static List<MachineRecord> LoadMachines(ShopService shop) => shop.Db.GetMachines();
+
+        /// <summary>
+        /// The board without analytics: the snapshot, the live machines for the machines grid, the
+        /// mode and counts for the demo chrome, and the events already loaded for machine detailId.
+        /// </summary>
+        public static ShopBoardData BuildLight(ShopService shop, ViewPreferences prefs, List<MachineRecord> machines,
+            long? detailId, IReadOnlyList<MachineEventRecord>? events) =>
+            new(shop.GetShopSnapshot(), machines.Where(m => !m.IsDemo).ToList(), shop.ShopModeLabel,
+                machines.Count(m => m.IsDemo), machines.Count, shop.Collector.Status, null, null,
+                events, prefs);
+
+        /// <summary>The whole board: today's command center and period analytics, and the latest 200 alerts.</summary>
+        public static ShopBoardData Build(ShopService shop, ViewPreferences prefs) =>
+            BuildLight(shop, prefs, LoadMachines(shop), null, null) with
+            {
+                Intel = shop.GetCommandCenter(),
+                Period = shop.GetPeriodAnalytics(DateRangePreset.Today),
+                Recent = shop.Db.GetAlerts(200)
+            };
+    }
 
     /// <summary>One machine tile on the shop board.</summary>
     private sealed class MachineCardVm

@@ -5,13 +5,11 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using OBMETO.MachineMonitor.Core.Analytics;
-using OBMETO.MachineMonitor.Core.Attribution;
-using OBMETO.MachineMonitor.Core.Demo;
 using OBMETO.MachineMonitor.Core.Discovery;
 using OBMETO.MachineMonitor.Core.Domain;
 using OBMETO.MachineMonitor.Core.Licensing;
 using OBMETO.MachineMonitor.Core.MtConnect;
-using OBMETO.MachineMonitor.Core.Reports;
+using OBMETO.MachineMonitor.Core.Reporting;
 
 namespace OBMETO.MachineMonitor;
 
@@ -65,15 +63,12 @@ public partial class MainWindow : Window
 
                 var machines = ShopBoardData.LoadMachines(shop);
                 long? id = detailId;
-                // With no chosen machine, the first visible machine is used, else the first of any
-                // kind; with no machines at all the id stays null and no events are loaded.
+                // With no chosen machine, the first machine is used; with no machines at all the id
+                // stays null and no events are loaded.
                 if (id == null)
-                {
-                    var vis = machines.Where(m => !m.IsHidden).ToList();
-                    id = vis.FirstOrDefault()?.Id ?? machines.FirstOrDefault()?.Id;
-                }
+                    id = machines.FirstOrDefault()?.Id;
 
-                var ev = wantDetail && id != null ? shop.GetMachineEvents(id.Value, Period.Today) : null;
+                var ev = wantDetail && id != null ? shop.GetMachineEvents(id.Value, DateRangePreset.Today) : null;
                 return ShopBoardData.BuildLight(shop, prefs, machines, id, ev);
             });
         }
@@ -94,6 +89,7 @@ public partial class MainWindow : Window
         if (includeHeavy)
         {
             ApplyHeavyShopAnalytics(data.Snap, data.Intel, data.Period);
+            RecentList.ItemsSource = data.Recent;
             // Stamped only for full refreshes, so it marks the last time analytics were applied,
             // not the last light update.
             _lastHeavyUtc = DateTimeOffset.UtcNow;
@@ -127,7 +123,7 @@ public partial class MainWindow : Window
         try
         {
             var (events, snap) = await Task.Run(() =>
-                (shop.GetMachineEvents(machineId, Period.Today), shop.GetPeriodAnalytics(Period.Today))).ConfigureAwait(true);
+                (shop.GetMachineEvents(machineId, DateRangePreset.Today), shop.GetPeriodAnalytics(DateRangePreset.Today))).ConfigureAwait(true);
 
             // The selection may change during the await; events are applied only if the same
             // machine is still selected.
@@ -171,7 +167,7 @@ public partial class MainWindow : Window
     /// </summary>
     private async void DiagnoseConnectionAsync()
     {
-        if (!RequireLicense(LicenseFeatures.MtConnectDiscovery)) return;
+        if (!RequireLicense(LicenseFeatures.Discovery)) return;
         if (string.IsNullOrWhiteSpace(IpBox.Text))
         {
             MessageBox.Show("Enter the MTConnect endpoint IP address (or full http:// URL).\n\nMany MTConnect installations use port 5000, but the correct port depends on the shop's configuration.",

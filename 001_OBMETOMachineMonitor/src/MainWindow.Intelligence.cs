@@ -70,14 +70,14 @@ public partial class MainWindow
     private void PopulateMachineFilters()
     {
         // Forces a fresh snapshot so machines added since startup appear in both filters.
-        var machines = App.Shop.GetShopSnapshot(forceRefresh: true).Machines.ToList();
+        var machines = App.Shop.GetShopSnapshot().Machines.ToList();
         // Id 0 is the "All machines" sentinel placed first; both performance and report filters
         // share this one list.
         var all = new OBMETO.MachineMonitor.Core.Domain.MachineRecord { Id = 0, Name = "All machines" };
         var list = new List<OBMETO.MachineMonitor.Core.Domain.MachineRecord> { all };
         list.AddRange(machines);
-        RefillCombo(PerfMachineFilter, list, "Id", "Name");
-        RefillCombo(ReportMachineFilter, list, "Id", "Name");
+        RebindMachineCombo(PerfMachineFilter, list);
+        RebindMachineCombo(ReportMachineFilter, list);
     }
 
     private void PopulateShiftFilters()
@@ -93,8 +93,8 @@ public partial class MainWindow
 
         var items = new List<string> { "All shifts" };
         items.AddRange(shifts.Select(s => s.Name));
-        RefillList(PerfShiftFilter, items);
-        RefillList(ReportShiftFilter, items);
+        RebindTextCombo(PerfShiftFilter, items);
+        RebindTextCombo(ReportShiftFilter, items);
     }
 
     private void PerfDatePreset_SelectionChanged(object sender, SelectionChangedEventArgs e)

@@ -16,7 +16,7 @@ public partial class MainWindow
 {
     private void ReportSaveSchedule_Click(object sender, RoutedEventArgs e)
     {
-        if (!RequireLicense(LicFeat.ShareReports)) return;
+        if (!RequireLicense(LicFeat.Reports)) return;
         try
         {
             var kind = ParseReportKind(ReportKindCombo);
@@ -78,7 +78,7 @@ public partial class MainWindow
         var kind = ParseReportKind(ReportKindCombo);
         // This checks the same feature as EnsureIntelligence but shows no dialog. It only reports
         // through error, so building a preview never pops up an upgrade prompt.
-        if (RequiresIntelligenceKind(kind) && !App.Shop.License.HasFeature(LicFeat.OpportunityAlerts))
+        if (RequiresIntelligenceKind(kind) && !App.Shop.License.HasFeature(LicFeat.Intelligence))
         {
             error = "Intelligence/Opportunity report kinds require the Intelligence license feature.";
             return false;
@@ -164,7 +164,7 @@ public partial class MainWindow
 
     private bool EnsureIntelligence(string? message = null)
     {
-        if (App.Shop.License.HasFeature(LicFeat.OpportunityAlerts)) return true;
+        if (App.Shop.License.HasFeature(LicFeat.Intelligence)) return true;
         if (MessageBox.Show((message ?? "Opportunities and full shop analysis are included on Growth and higher plans.")
                             + "\n\nOpen the License tab now?",
                 "Plan upgrade needed", MessageBoxButton.YesNo, MessageBoxImage.Information) == MessageBoxResult.Yes)

@@ -33,18 +33,18 @@ public partial class MainWindow
         // Picking a quick layout also overrides related options so the layout looks as intended.
         // Compact forces compact density and hides lists. Gauges re-enables gauges, lists and the
         // health strip.
-        if (layout == DashboardLayoutMode.Compact)
+        if (layout == DashboardLayoutMode.CompactTiles)
         {
             _viewPrefs.Density = DashboardDensity.Compact;
             _viewPrefs.ShowInsightLists = false;
         }
-        else if (layout == DashboardLayoutMode.Gauges)
+        else if (layout == DashboardLayoutMode.GaugeBoard)
         {
             _viewPrefs.KpiStyle = KpiDisplayStyle.Gauges;
             _viewPrefs.ShowInsightLists = true;
             _viewPrefs.ShowHealthStrip = true;
         }
-        else if (layout == DashboardLayoutMode.Table)
+        else if (layout == DashboardLayoutMode.DenseTable)
         {
             _viewPrefs.ShowInsightLists = false;
         }
@@ -79,7 +79,7 @@ public partial class MainWindow
     {
         var prefs = new ViewPreferences
         {
-            LayoutMode = ParseTaggedEnum(ViewLayoutCombo, DashboardLayoutMode.Gauges),
+            LayoutMode = ParseTaggedEnum(ViewLayoutCombo, DashboardLayoutMode.GaugeBoard),
             KpiStyle = ParseTaggedEnum(ViewKpiStyleCombo, KpiDisplayStyle.Gauges),
             Density = ParseTaggedEnum(ViewDensityCombo, DashboardDensity.Comfortable),
             Accent = ParseTaggedEnum(ViewAccentCombo, AccentTheme.Emerald),
@@ -136,7 +136,7 @@ public partial class MainWindow
 
         // Table layout always shows number KPIs, even if the style is Gauges. The performance
         // gauge row follows only KpiStyle, so it can still show in Table layout.
-        var gaugeMode = prefs.KpiStyle == KpiDisplayStyle.Gauges && prefs.LayoutMode != DashboardLayoutMode.Table;
+        var gaugeMode = prefs.KpiStyle == KpiDisplayStyle.Gauges && prefs.LayoutMode != DashboardLayoutMode.DenseTable;
         if (GaugeBoardPanel is not null)
             GaugeBoardPanel.Visibility = gaugeMode ? Visibility.Visible : Visibility.Collapsed;
         if (NumberKpiPanel is not null)
@@ -152,13 +152,13 @@ public partial class MainWindow
             HealthStripPanel.Visibility = prefs.ShowHealthStrip ? Visibility.Visible : Visibility.Collapsed;
 
         // Table layout hides insight lists whatever ShowInsightLists says.
-        var showLists = prefs.ShowInsightLists && prefs.LayoutMode != DashboardLayoutMode.Table;
+        var showLists = prefs.ShowInsightLists && prefs.LayoutMode != DashboardLayoutMode.DenseTable;
         if (InsightListsPanel is not null)
             InsightListsPanel.Visibility = showLists ? Visibility.Visible : Visibility.Collapsed;
         if (InsightListsHeader is not null)
             InsightListsHeader.Visibility = showLists ? Visibility.Visible : Visibility.Collapsed;
 
-        var tableMode = prefs.LayoutMode == DashboardLayoutMode.Table;
+        var tableMode = prefs.LayoutMode == DashboardLayoutMode.DenseTable;
         if (MachineCards is not null)
             MachineCards.Visibility = tableMode ? Visibility.Collapsed : Visibility.Visible;
         if (ShopMachinesGrid is not null)
@@ -170,8 +170,8 @@ public partial class MainWindow
         // Accent palette
         Color primary = prefs.Accent switch
         {
-            AccentTheme.Slate => Color.FromRgb(0x64, 0x74, 0x8B),
-            AccentTheme.Mono => Color.FromRgb(0xF1, 0xF5, 0xF9),
+            AccentTheme.Steel => Color.FromRgb(0x64, 0x74, 0x8B),
+            AccentTheme.HighContrast => Color.FromRgb(0xF1, 0xF5, 0xF9),
             _ => Color.FromRgb(0x10, 0xB9, 0x81)
         };
         // A single brush is shared by all the accent targets, so they always show the same colour.
@@ -188,8 +188,8 @@ public partial class MainWindow
         if (ViewModeHint is not null)
             ViewModeHint.Text = prefs.LayoutMode switch
             {
-                DashboardLayoutMode.Compact => "Compact tiles · use View or Customize… in the header anytime",
-                DashboardLayoutMode.Table => "Dense table · use View or Customize… in the header anytime",
+                DashboardLayoutMode.CompactTiles => "Compact tiles · use View or Customize… in the header anytime",
+                DashboardLayoutMode.DenseTable => "Dense table · use View or Customize… in the header anytime",
                 _ => "Gauge Board · OEE / utilization rings · use View or Customize… anytime"
             };
     }

@@ -12,7 +12,6 @@ using OBMETO.MachineMonitor.Core.Licensing;
 using OBMETO.MachineMonitor.Core.Reporting;
 using OBMETO.MachineMonitor.Core.Services;
 using OBMETO.MachineMonitor.Core.Support;
-using OBMETO.MachineMonitor.Core.Utilities;
 
 namespace OBMETO.MachineMonitor;
 
@@ -140,7 +139,7 @@ private void BindPerformance(PeriodAnalyticsSnapshot snap)
     /// </summary>
     internal void RefreshInsightsPanel(bool force)
     {
-        bool hasPro = App.Shop.License.HasFeature(LicenseFeatures.Insights);
+        bool hasPro = App.Shop.License.HasFeature(LicenseFeatures.Intelligence);
         InsightsGateText.Text = hasPro
             ? ""
             : "Full Analyze shop is on Growth and higher. You can still review today’s basic findings below.";
@@ -189,7 +188,7 @@ private void BindPerformance(PeriodAnalyticsSnapshot snap)
     internal void RefreshOpportunities(bool force)
     {
         // Opportunities are gated by the same Insights feature as the Analyze shop panel.
-        bool hasGrowth = App.Shop.License.HasFeature(LicenseFeatures.Insights);
+        bool hasGrowth = App.Shop.License.HasFeature(LicenseFeatures.Intelligence);
         OppGateText.Text = hasGrowth
             ? ""
             : "Opportunities need a Growth (or higher) plan. Activate or upgrade on the License tab — you can still browse the rest of the app.";
@@ -225,17 +224,18 @@ private void BindPerformance(PeriodAnalyticsSnapshot snap)
             OppTotalText.Text = totalUsd > 0
                 ? $"${totalUsd:0}/day · {totalMin:0.0} min/day"
                 : $"{totalMin:0.0} min/day (ESTIMATED)";
-            OppHighCount.Text = items.Count(i => i.Priority == OpportunityPriority.High).ToString();
-            OppMediumCount.Text = items.Count(i => i.Priority == OpportunityPriority.Medium).ToString();
-            // Low-priority items are counted in the Watch tile.
-            OppWatchCount.Text = items.Count(i => i.Priority == OpportunityPriority.Low).ToString();
+            OppHighCount.Text = items.Count(i => i.Confidence == ConfidenceLevel.High).ToString();
+            OppMediumCount.Text = items.Count(i => i.Confidence == ConfidenceLevel.Medium).ToString();
+            // Low-confidence items are counted in the Watch tile.
+            OppWatchCount.Text = items.Count(i => i.Confidence == ConfidenceLevel.Low).ToString();
             OppDisclaimer.Text = snap.OpportunityDisclaimer;
 
-            // Only Verified entries are listed. Entries in any other validation state are left
+            // Only Verified entries are listed. Entries at any other stage are left
             // out.
-            var verified = snap.VerifiedSavings.Where(v => v.Validation == ImprovementValidationState.Verified).ToList();
+            var verified = snap.VerifiedSavings.Where(v => v.Stage == SavingsStage.Verified).ToList();
+            var names = App.Shop.Db.GetMachines().ToDictionary(m => m.Id, m => m.Name);
             VerifiedSavingsList.ItemsSource = verified.Count > 0
-                ? verified.Select(v => $"{v.MachineName} · {v.RealizedTitle} · ${v.EstimatedDollarImpact:0}/mo attributed · {v.AttributionNote}").ToList()
+                ? verified.Select(v => $"{names.GetValueOrDefault(v.MachineId)} · {v.Title} · ${v.MeasuredUsdPerMonth:0}/mo attributed · {v.Notes}").ToList()
                 : new List<string> { "No verified savings recorded yet." };
 
             // An empty list leaves no selection, so the placeholder detail is set here.
@@ -309,7 +309,7 @@ private void BindPerformance(PeriodAnalyticsSnapshot snap)
     private void ReportExportCsv_Click(object sender, RoutedEventArgs e)
     {
         // The licence is checked before any report is built, so an unlicensed click does no work.
-        if (!RequireLicense(LicenseFeatures.ReportCsv))
+        if (!RequireLicense(LicenseFeatures.Reports))
         {
             return;
         }
@@ -338,7 +338,7 @@ private void BindPerformance(PeriodAnalyticsSnapshot snap)
     private void ReportExportPdf_Click(object sender, RoutedEventArgs e)
     {
         // PDF export is gated by the ReportCsv feature.
-        if (!RequireLicense(LicenseFeatures.ReportCsv))
+        if (!RequireLicense(LicenseFeatures.Reports))
         {
             return;
         }

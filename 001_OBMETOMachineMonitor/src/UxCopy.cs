@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using OBMETO.MachineMonitor.Core.Licensing;
-using OBMETO.MachineMonitor.Core.Demo;
 using OBMETO.MachineMonitor.Core.Domain;
 
 namespace OBMETO.MachineMonitor;
@@ -24,11 +23,11 @@ internal static class UxCopy
 
     public static string FeatureAction(LicenseFeatures feature) => feature switch
     {
-        LicenseFeatures.MachineCollection => "start collecting machine data or run Demo Shop",
-        LicenseFeatures.MtConnectDiscovery => "scan the network or diagnose a machine connection",
-        LicenseFeatures.ReportsExport => "build or export reports",
-        LicenseFeatures.OeeCalculation => "view OEE calculations",
-        LicenseFeatures.AdvancedAnalytics => "use Insights, Opportunities, and advanced analysis",
+        LicenseFeatures.Collect => "start collecting machine data or run Demo Shop",
+        LicenseFeatures.Discovery => "scan the network or diagnose a machine connection",
+        LicenseFeatures.Reports => "build or export reports",
+        LicenseFeatures.Oee => "view OEE calculations",
+        LicenseFeatures.Intelligence => "use Insights, Opportunities, and advanced analysis",
         _ => "use this feature"
     };
 
