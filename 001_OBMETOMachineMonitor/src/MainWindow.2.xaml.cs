@@ -424,4 +424,14 @@ public partial class MainWindow : Window
 
         CollectorBadge.Text = UxCopy.CollectorFriendly(board.CollectorStatus);
     }
+
+    /// <summary>Plain words for AlertEngine's alert types; any other type is shown as it is.</summary>
+    private static string FriendlyAlertCategory(string alertType) => alertType switch
+    {
+        "CONNECTION_LOST" => "Connection lost",
+        "ALARM" => "Alarm",
+        "EXCESSIVE_IDLE" => "Idle too long",
+        "MACHINE_DOWN" => "Machine down",
+        _ => alertType
+    };
 }

@@ -150,6 +150,14 @@ public partial class MainWindow : Window
         _ = RefreshMachineDetailAnalyticsAsync();
     }
 
+    private void DetailMachineCombo_SelectionChanged(object sender, SelectionChangedEventArgs e)
+    {
+        // Every shop refresh rebinds the combo to the same machine; only a pick of another machine
+        // on the detail tab reloads the panels.
+        if (Tabs.SelectedIndex == 7 && DetailMachineCombo.SelectedItem is MachineRecord m && m.Id != _selectedMachineId)
+            RefreshDetail();
+    }
+
     private void ApplyDetailEvents(MachineRecord m, IReadOnlyList<MachineEventRecord> events)
     {
         _selectedMachineId = m.Id;
@@ -273,6 +281,30 @@ public partial class MainWindow : Window
         }
         catch (Exception ex)
         {
+            StatusText.Text = ex.Message;
+        }
+    }
+
+    private void Diagnose_Click(object sender, RoutedEventArgs e) => DiagnoseConnectionAsync();
+
+    /// <summary>
+    /// Probes the endpoint in the boxes and adds it as a live machine when it answers; the licence
+    /// and machine-limit checks are the core's.
+    /// </summary>
+    private async void AddMachine_Click(object sender, RoutedEventArgs e)
+    {
+        if (!int.TryParse(PortBox.Text, out var port)) port = 5000;
+        StatusText.Text = "Testing the endpoint (read-only)…";
+        try
+        {
+            var (ok, message, _) = await App.Shop.TestAndAddAsync(NameBox.Text.Trim(), IpBox.Text.Trim(), port, PathBox.Text.Trim());
+            ConnectDiagText.Text = message;
+            StatusText.Text = message;
+            if (ok) RefreshAll();
+        }
+        catch (Exception ex)
+        {
+            ConnectDiagText.Text = ex.Message;
             StatusText.Text = ex.Message;
         }
     }

@@ -9,6 +9,7 @@ using System.Windows.Controls;
 using System.Windows.Threading;
 using OBMETO.MachineMonitor.Core.Discovery;
 using OBMETO.MachineMonitor.Core.Domain;
+using OBMETO.MachineMonitor.Core.Intelligence;
 
 namespace OBMETO.MachineMonitor;
 
@@ -89,6 +90,52 @@ public partial class MainWindow : Window
         // Revealing the file in Explorer is optional; the export is already written and its path
         // shown.
         try { Process.Start(new ProcessStartInfo("explorer.exe", $"/select,\"{path}\"") { UseShellExecute = true }); } catch { /* best effort */ }
+    }
+
+    private void RefreshOperator() => _ = RefreshOperatorAsync();
+
+    /// <summary>
+    /// Fills both machine pickers and the orders grid. The order picked in the grid is kept by Id,
+    /// since the timer rebinds the grid every few seconds while the tab is open.
+    /// </summary>
+    private async Task RefreshOperatorAsync()
+    {
+        try
+        {
+            var (machines, orders) = await Task.Run(() => (App.Shop.Db.GetMachines(), App.Shop.Db.GetProductionOrders(null)));
+            // RebindMachineCombo needs at least one machine.
+            if (machines.Count > 0)
+            {
+                RebindMachineCombo(ScrapMachineCombo, machines);
+                RebindMachineCombo(AssignMachineCombo, machines);
+            }
+            var picked = (OrdersGrid.SelectedItem as ProductionOrder)?.Id;
+            OrdersGrid.ItemsSource = orders;
+            OrdersGrid.SelectedItem = orders.FirstOrDefault(o => o.Id == picked);
+        }
+        catch (Exception ex)
+        {
+            StartupCrashLog.Error(nameof(RefreshOperatorAsync), ex);
+        }
+    }
+
+    private void LoadAiUi()
+    {
+        var s = new OpenAiCompatibleLlmClient(App.Shop.Db).Load();
+        AiEnabled.IsChecked = s.Enabled;
+        AiProvider.Text = s.Provider; AiEndpoint.Text = s.Endpoint;
+        AiModel.Text = s.Model; AiApiKey.Password = s.ApiKey;
+    }
+
+    private void SaveAi_Click(object sender, RoutedEventArgs e)
+    {
+        new OpenAiCompatibleLlmClient(App.Shop.Db).Save(new AiSettings
+        {
+            Enabled = AiEnabled.IsChecked == true,
+            Provider = AiProvider.Text.Trim(), Endpoint = AiEndpoint.Text.Trim(),
+            Model = AiModel.Text.Trim(), ApiKey = AiApiKey.Password
+        });
+        AiStatus.Text = "AI settings saved.";
     }
 
     private void LoadSmtpUi()
@@ -279,6 +326,25 @@ public partial class MainWindow : Window
             }
 
             MessageBox.Show(info.StatusMessage ?? "", "License");
+        }
+    }
+
+    private void ExportSupport_Click(object sender, RoutedEventArgs e)
+    {
+        var dlg = new SaveFileDialog
+        {
+            Filter = "Zip (*.zip)|*.zip",
+            FileName = $"obmeto-support-{DateTime.Now:yyyyMMdd-HHmmss}.zip"
+        };
+        if (dlg.ShowDialog() != true) return;
+        try
+        {
+            SupportStatus.Text = App.Shop.ExportSupportZip(dlg.FileName);
+            StatusText.Text = "Support bundle saved: " + SupportStatus.Text;
+        }
+        catch (Exception ex)
+        {
+            MessageBox.Show(ex.Message, "Support bundle");
         }
     }
 

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Text;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
@@ -207,5 +208,40 @@ public partial class MainWindow : Window
                 $"No MTConnect Endpoint Found\n\n{ex.Message}\n\nOBMETO could not connect to an MTConnect endpoint at the address provided.\nCheck:\n- IP address\n- Port\n- Path\n- Network connectivity\n- Firewall rules\n- MTConnect Agent availability\n- Machine-side configuration\nOBMETO does not modify CNC controller settings.";
             StatusText.Text = "No MTConnect Endpoint Found";
         }
+    }
+
+    /// <summary>
+    /// The Connect tab's text for one diagnosis: headline and summary, what answered, the device,
+    /// its data, then the guidance and any error. Parts the report left empty are skipped.
+    /// </summary>
+    private static string FormatDiagnosticReport(MtConnectDiagnosticReport report, string? localIp)
+    {
+        var sb = new StringBuilder();
+        sb.AppendLine(report.Headline);
+        sb.AppendLine(report.Summary);
+        sb.AppendLine();
+        sb.AppendLine($"Endpoint: {report.EndpointUrl}");
+        if (!string.IsNullOrWhiteSpace(localIp)) sb.AppendLine($"This PC: {localIp}");
+        sb.AppendLine($"Host reachable: {(report.HostReachable ? "yes" : "no")} · /probe: {(report.ProbeOk ? "OK" : "failed")} · /current: {(report.CurrentOk ? "OK" : "failed")}");
+        if (report.ProbeOk)
+        {
+            sb.AppendLine($"Device: {report.DeviceName ?? "—"} · {report.Manufacturer ?? "—"} {report.Model}".TrimEnd());
+            sb.AppendLine($"UUID: {report.Uuid ?? "—"} · Agent: {report.AgentName ?? "—"} · MTConnect {report.MtConnectVersion ?? "—"}");
+            sb.AppendLine($"DataItems: {report.DataItemCount} · Observations: {report.ObservationCount}");
+            sb.AppendLine($"Data age: {(report.DataAgeSeconds is { } age ? $"{age:0} s" : "unknown")}");
+        }
+        if (report.SampleValues is { Count: > 0 } samples)
+        {
+            sb.AppendLine().AppendLine("Sample values:");
+            foreach (var v in samples) sb.AppendLine("  " + v);
+        }
+        if (report.CapabilityNotes is { Count: > 0 } notes)
+        {
+            sb.AppendLine().AppendLine("Capabilities:");
+            foreach (var n in notes) sb.AppendLine("  " + n);
+        }
+        if (!string.IsNullOrWhiteSpace(report.Guidance)) sb.AppendLine().AppendLine(report.Guidance);
+        if (!string.IsNullOrWhiteSpace(report.Error)) sb.AppendLine().AppendLine("Error: " + report.Error);
+        return sb.ToString();
     }
 }

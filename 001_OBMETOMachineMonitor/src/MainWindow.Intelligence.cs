@@ -3,6 +3,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
 using OBMETO.MachineMonitor.Core.Analytics;
+using OBMETO.MachineMonitor.Core.Licensing;
 using OBMETO.MachineMonitor.Core.Reporting;
 using OBMETO.MachineMonitor.Core.UI;
 
@@ -133,7 +134,25 @@ public partial class MainWindow
     }
 
     private void ApplyPerformance_Click(object sender, RoutedEventArgs e) => RefreshPerformance(force: true);
-    private void RefreshInsights_Click(object sender, RoutedEventArgs e) => RefreshInsightsPanel(force: true);
+    /// <summary>
+    /// Analyze shop: refreshes today's findings, and with the Intelligence feature also runs the full
+    /// shop analysis, whose summary then stays in InsightSummary.
+    /// </summary>
+    private async void RefreshInsights_Click(object sender, RoutedEventArgs e)
+    {
+        RefreshInsightsPanel(force: true);
+        if (!App.Shop.License.HasFeature(LicenseFeatures.Intelligence)) return;
+        InsightSummary.Text = "Analyzing shop…";
+        try
+        {
+            var report = await App.Shop.Intelligence.AnalyzeShopAsync();
+            InsightSummary.Text = report.Summary;
+        }
+        catch (Exception ex)
+        {
+            InsightSummary.Text = ex.Message;
+        }
+    }
     private void RefreshOpportunities_Click(object sender, RoutedEventArgs e) => RefreshOpportunities(force: true);
 
     private OBMETO.MachineMonitor.Core.Analytics.PeriodAnalyticsSnapshot? _lastPerfSnap;

@@ -345,6 +345,13 @@ public sealed class ShopService : IDisposable
         return (true, diag.Summary + " Added " + m.Name + ".", m);
     }
 
+    /// <summary>A machine's events inside the preset's range, newest first, for the detail panel.</summary>
+    public List<MachineEventRecord> GetMachineEvents(long machineId, DateRangePreset preset)
+    {
+        var range = DateRangeEngine.Resolve(preset);
+        return Db.GetEvents(machineId, 5000).Where(e => e.TsUtc >= range.From && e.TsUtc <= range.To).ToList();
+    }
+
     public string ExportSupportZip(string destinationZipPath, string? notes = null)
     {
         return DiagnosticsExport.WriteZip(Db, License, Collector, destinationZipPath, notes);
