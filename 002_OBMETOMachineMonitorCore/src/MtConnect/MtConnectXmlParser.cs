@@ -120,7 +120,8 @@ public static class MtConnectXmlParser
                 {
                     DataItemId = dataItemId,
                     Name = device.Attribute("name")?.Value,
-                    Type = device.Attribute("type")?.Value ?? q,
+                    // Stream elements name the type in PascalCase (EmergencyStop = EMERGENCY_STOP).
+                    Type = device.Attribute("type")?.Value ?? System.Text.RegularExpressions.Regex.Replace(q, "(?<=[a-z0-9])(?=[A-Z])", "_").ToUpperInvariant(),
                     Category = GuessCategory(device.Parent?.Name.LocalName),
                     Timestamp = device.Attribute("timestamp")?.Value,
                     Sequence = device.Attribute("sequence")?.Value,
