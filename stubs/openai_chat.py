@@ -5,7 +5,8 @@ OpenAiCompatibleLlmClient asks for). Python 3 standard library only, bound to 12
 Usage: python3 stubs/openai_chat.py PORT
 Point the `ai.settings` Endpoint at http://127.0.0.1:PORT/v1/chat/completions.
 Any POST answers `choices[0].message.content`, built from the insights in the user message it
-received under DETECT / EXPLAIN / RECOMMEND / MEASURE headings; a request without messages gets 400.
+received under DETECT / EXPLAIN / RECOMMEND / MEASURE headings; a request without messages or
+model gets 400.
 """
 import json
 import re
@@ -48,6 +49,9 @@ class Handler(BaseHTTPRequestHandler):
         messages = body.get("messages") if isinstance(body, dict) else None
         if not isinstance(messages, list) or not messages:
             self._send(400, {"error": {"message": "'messages' is required", "type": "invalid_request_error"}})
+            return
+        if not str(body.get("model") or "").strip():
+            self._send(400, {"error": {"message": "'model' is required", "type": "invalid_request_error"}})
             return
         self._send(200, {
             "object": "chat.completion",
