@@ -1,0 +1,77 @@
+using OBMETO.MachineMonitor.Core.Intelligence;
+using OBMETO.MachineMonitor.Core.Licensing;
+using OBMETO.MachineMonitor.Core.MtConnect;
+
+namespace OBMETO.MachineMonitor.Tests;
+
+public class IntelligenceAndActivationTests
+{
+    [Fact]
+    public async Task Refused_online_activation_offers_the_store_and_leaves_the_install_unlicensed()
+    {
+        var port = TestSupport.FreePort();
+        var server = TestSupport.StartPython(port, "stubs/license_server.py", port.ToString());
+        try
+        {
+            var license = new LicenseService(TestSupport.TempPath(""));
+            var client = new OnlineLicenseClient($"http://127.0.0.1:{port}/functions/v1/activate-license");
+            var r = await client.ActivateAndApplyAsync(license, "claim-123");
+            Assert.False(r.Ok);
+            Assert.Equal(OnlineActivationCode.NotFound, r.Code);
+            Assert.True(r.OfferOpenStore);
+            Assert.Null(r.License);
+            Assert.False(license.IsLicensed);
+            Assert.False(File.Exists(license.LicenseStorePath));
+        }
+        finally { TestSupport.Stop(server); }
+    }
+
+    [Fact]
+    public async Task Unreachable_server_is_a_network_error_and_a_blank_claim_sends_nothing()
+    {
+        var license = new LicenseService(TestSupport.TempPath(""));
+        var client = new OnlineLicenseClient($"http://127.0.0.1:{TestSupport.FreePort()}/activate");
+        var down = await client.ActivateAndApplyAsync(license, "claim-123");
+        Assert.Equal(OnlineActivationCode.NetworkError, down.Code);
+        // Against the same closed port a request would be a NetworkError, so InvalidResponse shows none was made.
+        var blank = await client.ActivateAndApplyAsync(license, "   ");
+        Assert.Equal(OnlineActivationCode.InvalidResponse, blank.Code);
+        Assert.False(license.IsLicensed);
+    }
+
+    [Fact]
+    public void Probe_analysis_reports_missing_oee_tags_and_the_observed_current_values()
+    {
+        const string probe = """
+            <MTConnectDevices xmlns="urn:mtconnect.org:MTConnectDevices:1.7"><Header instanceId="3" version="1.7.0" />
+              <Devices><Device id="d1" name="Lathe-2" uuid="u-2"><DataItems>
+                <DataItem id="avail" type="AVAILABILITY" category="EVENT" />
+                <DataItem id="exec" type="EXECUTION" category="EVENT" />
+                <DataItem id="feed" type="PATH_FEEDRATE" category="SAMPLE" />
+              </DataItems></Device></Devices>
+            </MTConnectDevices>
+            """;
+        const string current = """
+            <MTConnectStreams xmlns="urn:mtconnect.org:MTConnectStreams:1.7"><Header nextSequence="5" />
+              <Streams><DeviceStream name="Lathe-2"><ComponentStream component="Device"><Events>
+                <Availability dataItemId="avail" sequence="1">AVAILABLE</Availability>
+                <Execution dataItemId="exec" sequence="2">ACTIVE</Execution>
+              </Events></ComponentStream></DeviceStream></Streams>
+            </MTConnectStreams>
+            """;
+        var report = new ProbeCapabilityAnalyzer().Analyze(
+            MtConnectXmlParser.ParseProbe("http://127.0.0.1:5000", probe),
+            MtConnectXmlParser.ParseCurrent("http://127.0.0.1:5000", current));
+
+        Assert.Equal("Lathe-2", report.DeviceName);
+        Assert.Contains("OEE-critical present 2/6 (missing CONTROLLER_MODE, EMERGENCY_STOP, PROGRAM, PART_COUNT)", report.Summary);
+        var critical = report.Insights.Single(i => i.Title == "OEE-critical DataItems");
+        Assert.Equal("Present: AVAILABILITY, EXECUTION", critical.Evidence[0]);
+        Assert.Contains(report.Insights, i => i.Title == "Conditions / alarms");
+        var snapshot = report.Insights.Single(i => i.Kind == InsightKind.Measure);
+        Assert.Equal(new[] { "AVAILABILITY=AVAILABLE", "EXECUTION=ACTIVE" }, snapshot.Evidence);
+
+        var failed = new ProbeCapabilityAnalyzer().Analyze(MtConnectXmlParser.ParseProbe("e", "<html>"));
+        Assert.Equal("Probe failed", Assert.Single(failed.Insights).Title);
+    }
+}
