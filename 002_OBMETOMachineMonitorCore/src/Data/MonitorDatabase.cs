@@ -297,6 +297,16 @@ public sealed class MonitorDatabase : IDisposable
             },
             ("$activeOnly", activeOnly), ("$limit", limit));
 
+    public void InsertNotification(NotificationLog n) =>
+        Exec("INSERT INTO notification_log (alert_id, sent_at, channel, recipient, subject, status) " +
+             "VALUES ($alert, $sent, $channel, $recipient, $subject, $status)",
+            ("$alert", n.AlertId), ("$sent", Time(n.SentAt)), ("$channel", n.Channel), ("$recipient", n.Recipient),
+            ("$subject", n.Subject), ("$status", n.Status));
+
+    /// <summary>Alerts that already have a notification row, whatever its status.</summary>
+    public HashSet<long> GetNotifiedAlertIds() =>
+        Query("SELECT DISTINCT alert_id FROM notification_log WHERE alert_id IS NOT NULL", r => r.GetInt64(0)).ToHashSet();
+
     // ---------- OEE ----------
 
     /// <summary>Inserts or replaces the metric of one machine, period type and period start.</summary>
