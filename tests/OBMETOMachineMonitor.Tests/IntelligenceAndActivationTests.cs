@@ -1,3 +1,4 @@
+using OBMETO.MachineMonitor.Core.Data;
 using OBMETO.MachineMonitor.Core.Intelligence;
 using OBMETO.MachineMonitor.Core.Licensing;
 using OBMETO.MachineMonitor.Core.MtConnect;
@@ -6,6 +7,61 @@ namespace OBMETO.MachineMonitor.Tests;
 
 public class IntelligenceAndActivationTests
 {
+    private static readonly InsightReport Facts = new()
+    {
+        Endpoint = "shop", Summary = "2 machines idle since 06:00.",
+        Insights = new[]
+        {
+            new Insight { Kind = InsightKind.Detect, Title = "Long idle on VMC-1", Message = "95 min idle." },
+            new Insight { Kind = InsightKind.Measure, Title = "Open alerts", Message = "3 unacknowledged alert(s)." },
+        },
+    };
+
+    private static AiSettings Ai(int port, string model = "local-model") => new()
+    {
+        Provider = "OpenAI-compatible", Endpoint = $"http://127.0.0.1:{port}/v1/chat/completions", Model = model, ApiKey = "k", Enabled = true,
+    };
+
+    [Fact]
+    public async Task Chat_client_sends_the_insights_and_returns_the_reply_built_from_them()
+    {
+        using var db = new MonitorDatabase(TestSupport.TempPath());
+        var llm = new OpenAiCompatibleLlmClient(db);
+        var port = TestSupport.FreePort();
+        var server = TestSupport.StartPython(port, "stubs/openai_chat.py", port.ToString());
+        try
+        {
+            llm.Save(Ai(port));
+            var text = await llm.AnalyzeAsync(Facts);
+            Assert.Contains("DETECT — 2 insight(s) received: Long idle on VMC-1; Open alerts", text);
+            Assert.Contains("EXPLAIN — summary supplied: 2 machines idle since 06:00.", text);
+
+            llm.Save(Ai(port, model: ""));
+            var error = await Assert.ThrowsAsync<InvalidOperationException>(() => llm.AnalyzeAsync(Facts));
+            Assert.StartsWith("AI provider error 400:", error.Message);
+        }
+        finally { TestSupport.Stop(server); }
+    }
+
+    [Fact]
+    public async Task Chat_client_is_off_by_default_and_the_shop_analysis_stays_behind_the_licence()
+    {
+        using var db = new MonitorDatabase(TestSupport.TempPath());
+        var llm = new OpenAiCompatibleLlmClient(db);
+        // Nothing listens on this port: a request would throw instead of returning null.
+        var closed = TestSupport.FreePort();
+        llm.Save(new AiSettings { Endpoint = Ai(closed).Endpoint, ApiKey = "k" });
+        Assert.False(llm.IsEnabled);
+        Assert.Null(await llm.AnalyzeAsync(Facts));
+
+        llm.Save(Ai(closed));
+        var intelligence = new ObmetoIntelligenceService(new LicenseService(TestSupport.TempPath("")), llm, db);
+        var report = await intelligence.AnalyzeShopAsync();
+        Assert.Equal("Intelligence locked — activate a Pro license.", report.Summary);
+        Assert.Equal("Feature gated", Assert.Single(report.Insights).Title);
+        Assert.False(report.UsedLlm);
+    }
+
     [Fact]
     public async Task Refused_online_activation_offers_the_store_and_leaves_the_install_unlicensed()
     {
