@@ -25,7 +25,7 @@ public sealed class WasteDetectionEngine
         var findings = new List<WasteFinding>();
         foreach (var m in machines)
         {
-            var downtime = _db.GetDowntime(m.Id, from, to).Where(d => d.Category is "IDLE" or "HOLD").ToList();
+            var downtime = _db.GetDowntime(m.Id, from, to);
             var idleHold = downtime.Where(d => d.Category is "IDLE" or "HOLD").ToList();
             // 900 seconds is 15 minutes. A null duration counts as zero, so it never reaches this
             // cutoff.

@@ -206,7 +206,7 @@ public static class DemoShopBootstrapper
                     // NextDouble() - 0.35 lies in [-0.35, 0.65). With the 0.12 spread the jitter
                     // factor is about 0.958 to 1.078, so samples lean slightly late.
                     var jitter = 1.0 + ((rng.NextDouble() - 0.35) * (spec.Personality == "degraded" ? 0.45 : 0.12));
-                    var ts = cursor.AddMinutes(step * (i + 1) * jitter);
+                    var ts = cursor.AddMinutes(step * (i + jitter));
                     // A late jitter on the final segment could land past now. It is clamped so no
                     // reading is in the future.
                     if (ts > now)
