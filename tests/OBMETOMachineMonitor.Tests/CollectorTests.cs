@@ -103,4 +103,25 @@ public sealed class CollectorTests : IDisposable
         foreach (var m in machines)
             Assert.NotEmpty(_db.GetMachineDataSeries(m.Id, start, DateTimeOffset.UtcNow.AddMinutes(1), 10));
     }
+
+    [Fact]
+    public async Task Unlicensed_shop_refuses_demo_start_and_adding_a_machine()
+    {
+        var port = TestSupport.FreePort();
+        var agent = TestSupport.StartPython(port, "stubs/mtconnect_agent.py", port.ToString());
+        var dbPath = TestSupport.TempPath();
+        try
+        {
+            using var shop = new OBMETO.MachineMonitor.Core.Services.ShopService(dbPath, TestSupport.TempPath(""));
+            Assert.Equal((false, "License required to start demo shop.", 0), shop.StartDemoShop());
+            var (ok, message, machine) = await shop.TestAndAddAsync("VMC", "127.0.0.1", port);
+            Assert.Equal((false, "License required.", null), (ok, message, machine));
+            shop.StartCollection();
+            Assert.False(shop.Collector.IsRunning);
+            shop.StopCollection();
+            Assert.Equal(0, shop.Db.CountMachines());
+            Assert.Equal("EMPTY", shop.ShopModeLabel);
+        }
+        finally { TestSupport.Stop(agent); }
+    }
 }
