@@ -57,6 +57,8 @@ public partial class App : Application
                 window.ShowStartupMessage("Activate a license on the License tab to begin.");
             StartupCrashLog.Info("App.shown");
             await window.TryProcessPendingClaimAsync();
+            // A claim handed in on the command line may have changed the licence: rebuild the board.
+            window.RequestShopRefreshFromApp(includeHeavy: true);
         }
         catch (Exception ex)
         {
