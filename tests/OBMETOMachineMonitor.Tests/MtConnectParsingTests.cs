@@ -33,7 +33,7 @@ public class MtConnectParsingTests
                 <Execution dataItemId="exec" sequence="9">{exec}</Execution>
                 <EmergencyStop dataItemId="estop" sequence="10">{estop}</EmergencyStop>
               </Events>
-              <Conditions><{cond} dataItemId="logic" type="LOGIC_PROGRAM" sequence="11" /></Conditions>
+              <Condition><{cond} dataItemId="logic" type="LOGIC_PROGRAM" sequence="11">Overtravel</{cond}></Condition>
             </ComponentStream>
           </DeviceStream></Streams>
         </MTConnectStreams>
@@ -65,6 +65,8 @@ public class MtConnectParsingTests
     [InlineData("AVAILABLE", "ACTIVE", "ARMED", "Normal", true, MachineState.Running)]
     [InlineData("AVAILABLE", "READY", "ARMED", "Normal", true, MachineState.Idle)]
     [InlineData("AVAILABLE", "ACTIVE", "TRIGGERED", "Normal", true, MachineState.Alarm)]
+    [InlineData("AVAILABLE", "ACTIVE", "ARMED", "Fault", true, MachineState.Alarm)]
+    [InlineData("AVAILABLE", "ACTIVE", "ARMED", "Warning", true, MachineState.Running)]
     [InlineData("UNAVAILABLE", "ACTIVE", "ARMED", "Normal", true, MachineState.Offline)]
     [InlineData("AVAILABLE", "ACTIVE", "ARMED", "Normal", false, MachineState.Offline)]
     public void Current_values_map_to_a_machine_state(string avail, string exec, string estop, string cond, bool connected, MachineState expected)

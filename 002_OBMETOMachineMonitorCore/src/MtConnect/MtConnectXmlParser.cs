@@ -125,7 +125,9 @@ public static class MtConnectXmlParser
                     Category = GuessCategory(device.Parent?.Name.LocalName),
                     Timestamp = device.Attribute("timestamp")?.Value,
                     Sequence = device.Attribute("sequence")?.Value,
-                    Value = device.Value.Trim()
+                    // A condition's level (Normal, Warning, Fault, Unavailable) is its element name;
+                    // its text is only the message.
+                    Value = GuessCategory(device.Parent?.Name.LocalName) == "CONDITION" ? q.ToUpperInvariant() : device.Value.Trim()
                 });
             }
 
@@ -201,13 +203,13 @@ public static class MtConnectXmlParser
     }
 
     /// <summary>
-    /// Any parent other than these three gives a null category.
+    /// Any parent other than these gives a null category. Streams hold conditions in Condition.
     /// </summary>
     private static string? GuessCategory(string? parentLocalName) => parentLocalName switch
     {
         "Samples" => "SAMPLE",
         "Events" => "EVENT",
-        "Conditions" => "CONDITION",
+        "Condition" or "Conditions" => "CONDITION",
         _ => null
     };
 }
