@@ -63,9 +63,10 @@ public partial class App : Application
         catch (Exception ex)
         {
             StartupCrashLog.Error("App.start", ex);
-            splash.Close();
+            // Shown before the splash closes: closing it, still the main window here, shuts down.
             MessageBox.Show("OBMETO Machine Monitor could not start:\n" + ex.Message + "\n\nLog: " + StartupCrashLog.LogPath,
                 "OBMETO Machine Monitor", MessageBoxButton.OK, MessageBoxImage.Error);
+            splash.Close();
             Shutdown(1);
         }
     }

@@ -358,6 +358,8 @@ public partial class MainWindow : Window
         }
     }
 
+    private Dictionary<long, Core.Analytics.MachinePerformanceRow> _cardPerfById = new();
+
     private void ApplyLightShopSnapshot(ShopBoardData board)
     {
         var snap = board.Snap;
@@ -373,7 +375,8 @@ public partial class MainWindow : Window
         ShopMachinesGrid.ItemsSource = snap.Machines;
         MachinesGrid.ItemsSource = board.AllMachines;
 
-        var cards = snap.Machines.Select(m => ToCard(m, null, board.Prefs)).ToList();
+        // Light passes keep the figures of the last heavy pass on the cards.
+        var cards = snap.Machines.Select(m => ToCard(m, _cardPerfById.GetValueOrDefault(m.Id), board.Prefs)).ToList();
         MachineCards.ItemsSource = cards;
 
         // Seconds are shown as minutes with one decimal place. For example, 150 is shown as 2.5

@@ -58,7 +58,7 @@ public partial class MainWindow : Window
 
         // ToDictionary throws if the period rows hold the same MachineId twice. A machine with no
         // row gets a null perf, so its card shows dashes instead of figures.
-        var byId = period?.Machines.ToDictionary(m => m.MachineId) ?? new Dictionary<long, MachinePerformanceRow>();
+        var byId = _cardPerfById = period?.Machines.ToDictionary(m => m.MachineId) ?? new Dictionary<long, MachinePerformanceRow>();
         var prefs = _viewPrefs;
         MachineCards.ItemsSource = snap.Machines.Select(m =>
             ToCard(m, byId.GetValueOrDefault(m.Id), prefs)).ToList();
@@ -218,9 +218,9 @@ public partial class MainWindow : Window
         {
             var m = App.Shop.Db.GetMachine(id);
             if (m is null) return;
-            // The combo is given the instance from the GetMachines list, matched by Id, rather
-            // than the GetMachine result.
-            DetailMachineCombo.SelectedItem = App.Shop.Db.GetMachines().FirstOrDefault(x => x.Id == m.Id);
+            // The combo is given its own item for this machine, matched by Id, since it only
+            // selects instances it holds.
+            DetailMachineCombo.SelectedItem = DetailMachineCombo.Items.OfType<MachineRecord>().FirstOrDefault(x => x.Id == m.Id);
             // Tab indices are positional, so reordering the tabs changes what this and the other
             // SelectedIndex assignments open.
             Tabs.SelectedIndex = 7;

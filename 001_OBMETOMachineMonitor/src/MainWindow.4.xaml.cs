@@ -103,11 +103,11 @@ public partial class MainWindow : Window
         try
         {
             var (machines, orders) = await Task.Run(() => (App.Shop.Db.GetMachines(), App.Shop.Db.GetProductionOrders(null)));
-            // RebindMachineCombo needs at least one machine.
-            if (machines.Count > 0)
+            // RebindMachineCombo needs at least one machine; with none the pickers are emptied.
+            foreach (var box in new[] { ScrapMachineCombo, AssignMachineCombo })
             {
-                RebindMachineCombo(ScrapMachineCombo, machines);
-                RebindMachineCombo(AssignMachineCombo, machines);
+                if (machines.Count > 0) RebindMachineCombo(box, machines);
+                else box.ItemsSource = machines;
             }
             var picked = (OrdersGrid.SelectedItem as ProductionOrder)?.Id;
             OrdersGrid.ItemsSource = orders;

@@ -145,7 +145,8 @@ public partial class MainWindow
         InsightSummary.Text = "Analyzing shop…";
         try
         {
-            var report = await App.Shop.Intelligence.AnalyzeShopAsync();
+            // The rule-based part runs synchronously, so it goes to the pool to keep the window live.
+            var report = await Task.Run(() => App.Shop.Intelligence.AnalyzeShopAsync());
             InsightSummary.Text = report.Summary;
         }
         catch (Exception ex)

@@ -65,6 +65,8 @@ public sealed class MonitorDatabaseTests : IDisposable
             var series = _db.GetMachineDataSeries(m.Id, now.AddHours(-7), now, 5000);
             Assert.True(series.Zip(series.Skip(1)).All(p => p.First.ts <= p.Second.ts));
             Assert.Contains(series, r => r.dataType == "ACTIVE" && r.key == m.CurrentProgram);
+            // A limit keeps the latest snapshots, still oldest first.
+            Assert.Equal(series.TakeLast(10), _db.GetMachineDataSeries(m.Id, now.AddHours(-7), now, 10));
 
             var detected = engine.RebuildCyclesForMachine(m.Id, now.AddHours(-7), now);
             Assert.True(detected > 5, $"{m.Name}: {detected} cycles");

@@ -56,7 +56,7 @@ public sealed class CollectorHost : IDisposable
             if (_cts != null) return;
             if (!_license.IsLicensed || !_license.HasFeature(LicenseFeatures.Collect))
             {
-                _stoppedStatus = "Stopped · a valid license with Collect is required";
+                _stoppedStatus = "Stopped · a valid license is required";
                 return;
             }
             _cts = new CancellationTokenSource();

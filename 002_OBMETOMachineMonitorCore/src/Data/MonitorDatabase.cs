@@ -346,13 +346,15 @@ public sealed class MonitorDatabase : IDisposable
             ("$json", JsonSerializer.Serialize(values)));
 
     /// <summary>
-    /// Snapshots in [from, to], oldest first, one row each, as CycleDetectionEngine reads them: key = PROGRAM,
-    /// value = PART_COUNT, dataType = EXECUTION, parsed = the whole snapshot as JSON.
+    /// The latest <paramref name="limit"/> snapshots in [from, to], oldest first, one row each, as
+    /// CycleDetectionEngine reads them: key = PROGRAM, value = PART_COUNT, dataType = EXECUTION,
+    /// parsed = the whole snapshot as JSON.
     /// </summary>
     public List<(DateTimeOffset ts, string key, string value, string dataType, string parsed)> GetMachineDataSeries(
         long machineId, DateTimeOffset from, DateTimeOffset to, int limit) =>
-        Query("SELECT ts_utc, program, part_count, execution, values_json FROM machine_data " +
-              "WHERE machine_id = $machine AND ts_utc >= $from AND ts_utc <= $to ORDER BY ts_utc, id LIMIT $limit",
+        Query("SELECT ts_utc, program, part_count, execution, values_json FROM (SELECT * FROM machine_data " +
+              "WHERE machine_id = $machine AND ts_utc >= $from AND ts_utc <= $to ORDER BY ts_utc DESC, id DESC LIMIT $limit) " +
+              "ORDER BY ts_utc, id",
             r => (ParseTime(r.GetString(0)), Text(r, 1) ?? "", Text(r, 2) ?? "", Text(r, 3) ?? "", r.GetString(4)),
             ("$machine", machineId), ("$from", Time(from)), ("$to", Time(to)), ("$limit", limit));
 

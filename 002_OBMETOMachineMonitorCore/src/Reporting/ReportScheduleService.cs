@@ -13,6 +13,8 @@ public sealed class ReportScheduleService
     private readonly MonitorDatabase _db;
     private readonly Func<bool> _canDeliver;
     private readonly Func<ReportSchedule, ReportDocument, CancellationToken, Task> _deliver;
+    // The window and the notifier both read, change and write the one list.
+    private readonly object _gate = new();
 
     public ReportScheduleService(
         MonitorDatabase db,
@@ -45,19 +47,22 @@ public sealed class ReportScheduleService
     public ReportSchedule SaveSchedule(ReportSchedule schedule)
     {
         ArgumentNullException.ThrowIfNull(schedule);
-        var list = Load();
-        if (schedule.Id <= 0)
+        lock (_gate)
         {
-            schedule.Id = list.Count == 0 ? 1 : list.Max(s => s.Id) + 1;
-            if (string.IsNullOrWhiteSpace(schedule.DeliveryNote))
-                schedule.DeliveryNote = _canDeliver()
-                    ? "Will be e-mailed when due."
-                    : "E-mail not configured — the report will only be saved when due.";
+            var list = Load();
+            if (schedule.Id <= 0)
+            {
+                schedule.Id = list.Count == 0 ? 1 : list.Max(s => s.Id) + 1;
+                if (string.IsNullOrWhiteSpace(schedule.DeliveryNote))
+                    schedule.DeliveryNote = _canDeliver()
+                        ? "Will be e-mailed when due."
+                        : "E-mail not configured — the report will only be saved when due.";
+            }
+            list.RemoveAll(s => s.Id == schedule.Id);
+            list.Add(schedule);
+            Store(list);
+            return schedule;
         }
-        list.RemoveAll(s => s.Id == schedule.Id);
-        list.Add(schedule);
-        Store(list);
-        return schedule;
     }
 
     /// <summary>
@@ -79,11 +84,14 @@ public sealed class ReportScheduleService
     /// <summary>Stamps the schedule as run now; an unknown id is ignored.</summary>
     public void MarkRan(long id)
     {
-        var list = Load();
-        var schedule = list.FirstOrDefault(s => s.Id == id);
-        if (schedule is null) return;
-        schedule.LastRunAt = DateTimeOffset.Now;
-        Store(list);
+        lock (_gate)
+        {
+            var list = Load();
+            var schedule = list.FirstOrDefault(s => s.Id == id);
+            if (schedule is null) return;
+            schedule.LastRunAt = DateTimeOffset.Now;
+            Store(list);
+        }
     }
 
     /// <summary>
