@@ -36,8 +36,8 @@ public partial class App : Application
 
             splash.SetStatus("Opening the shop database…");
             Shop = new ShopService();
-            // Sign-in stand-in: no sign-in service is rebuilt here, so the current OS user is
-            // signed in as an Operator, which lets Log good parts and Assign order run.
+            // Sign-in stand-in: the program has no sign-in service, so the start signs the current
+            // OS user in as an Operator, which lets Log good parts and Assign order run.
             Shop.Auth.SignIn(new AppUser { Username = Environment.UserName, DisplayName = Environment.UserName, Role = "Operator" });
             StartupCrashLog.Info("App.shop");
 

@@ -138,8 +138,7 @@ public partial class MainWindow : Window
     private static Brush BrushFor(MachineState state) => state switch
     {
         MachineState.Running => new SolidColorBrush(Color.FromRgb(61, 220, 151)),
-        MachineState.Alarm => new SolidColorBrush(Color.FromRgb(255, 90, 69)),
-        MachineState.Hold => new SolidColorBrush(Color.FromRgb(232, 163, 23)),
+        MachineState.Alarm => new SolidColorBrush(Color.FromRgb(232, 163, 23)),
         MachineState.Offline => new SolidColorBrush(Color.FromRgb(154, 163, 173)),
         _ => new SolidColorBrush(Color.FromRgb(242, 239, 232))
     };

@@ -246,7 +246,7 @@ public partial class MainWindow : Window
             return;
         }
 
-        // Keep claim retryable after grace / verify failures
+        // Keep claim retryable after PastDue / NetworkError failures
         if (result.Code is OnlineActivationCode.PastDue or OnlineActivationCode.NetworkError)
         {
             PendingClaimStore.Save(claim);

@@ -136,7 +136,7 @@ public partial class MainWindow
     private void ApplyPerformance_Click(object sender, RoutedEventArgs e) => RefreshPerformance(force: true);
     /// <summary>
     /// Analyze shop: refreshes today's findings, and with the Intelligence feature also runs the full
-    /// shop analysis, whose summary then stays in InsightSummary.
+    /// shop analysis, whose summary and leading insight then stay in InsightSummary.
     /// </summary>
     private async void RefreshInsights_Click(object sender, RoutedEventArgs e)
     {
@@ -147,7 +147,9 @@ public partial class MainWindow
         {
             // The rule-based part runs synchronously, so it goes to the pool to keep the window live.
             var report = await Task.Run(() => App.Shop.Intelligence.AnalyzeShopAsync());
-            InsightSummary.Text = report.Summary;
+            // The leading insight carries the AI narrative, or the reason the AI provider failed.
+            var lead = report.Insights.FirstOrDefault();
+            InsightSummary.Text = lead == null ? report.Summary : $"{report.Summary}\n\n{lead.Title}\n{lead.Message}";
         }
         catch (Exception ex)
         {

@@ -187,7 +187,7 @@ private void BindPerformance(PeriodAnalyticsSnapshot snap)
 
     internal void RefreshOpportunities(bool force)
     {
-        // Opportunities are gated by the same Insights feature as the Analyze shop panel.
+        // Opportunities are gated by the same Intelligence feature as the Analyze shop panel.
         bool hasGrowth = App.Shop.License.HasFeature(LicenseFeatures.Intelligence);
         OppGateText.Text = hasGrowth
             ? ""
@@ -337,7 +337,7 @@ private void BindPerformance(PeriodAnalyticsSnapshot snap)
 
     private void ReportExportPdf_Click(object sender, RoutedEventArgs e)
     {
-        // PDF export is gated by the ReportCsv feature.
+        // PDF export is gated by the Reports feature.
         if (!RequireLicense(LicenseFeatures.Reports))
         {
             return;

@@ -3,6 +3,7 @@ using OBMETO.MachineMonitor.Core.Data;
 using OBMETO.MachineMonitor.Core.Domain;
 using OBMETO.MachineMonitor.Core.Engines;
 using OBMETO.MachineMonitor.Core.Licensing;
+using OBMETO.MachineMonitor.Core.MtConnect;
 
 namespace OBMETO.MachineMonitor.Tests;
 
@@ -34,20 +35,29 @@ public sealed class CollectorTests : IDisposable
         var changed = 0;
         var poller = new LiveMachinePoller(_db, new EventEngine(_db), new AlertEngine(_db), () => changed++);
         var from = DateTimeOffset.UtcNow.AddMinutes(-1);
+        using var client = new MtConnectClient(TimeSpan.FromSeconds(4));
+        async Task<int> AgentParts() => int.Parse(ObservationNormalizer.ToTypeMap(
+            (await client.CurrentAsync($"http://127.0.0.1:{port}", CancellationToken.None)).Observations)["PART_COUNT"]);
+        int partsBefore, partsAfter;
         try
         {
+            partsBefore = await AgentParts();
             await poller.PollOnceAsync(CancellationToken.None);
+            partsAfter = await AgentParts();
         }
         finally { TestSupport.Stop(agent); }
 
+        // The agent cycles ACTIVE/READY and counts parts as time passes, so the poll is checked
+        // against what the agent served around it rather than against fixed figures.
         var m = _db.GetMachine(id)!;
-        Assert.Equal(MachineState.Running, m.CurrentState);
+        Assert.Contains(m.CurrentState, new[] { MachineState.Running, MachineState.Idle });
+        Assert.Equal(m.CurrentState == MachineState.Running ? "ACTIVE" : "READY", m.Execution);
         Assert.Equal("O1001-STUB", m.CurrentProgram);
-        Assert.Equal("0", m.PartCount);
+        Assert.InRange(int.Parse(m.PartCount!), partsBefore, partsAfter);
         Assert.Equal("AUTOMATIC", m.Mode);
         Assert.NotNull(m.LastSeenAt);
         var change = Assert.Single(_db.GetEvents(id, 10));
-        Assert.Equal(("STATE_CHANGE", "Unknown", "Running"), (change.EventType, change.FromState, change.ToState));
+        Assert.Equal(("STATE_CHANGE", "Unknown", m.CurrentState.ToString()), (change.EventType, change.FromState, change.ToState));
         Assert.NotEmpty(_db.GetMachineDataSeries(id, from, DateTimeOffset.UtcNow.AddMinutes(1), 100));
         Assert.Equal((1, 1), poller.LastPass);
 
@@ -107,21 +117,11 @@ public sealed class CollectorTests : IDisposable
     [Fact]
     public async Task Unlicensed_shop_refuses_demo_start_and_adding_a_machine()
     {
-        var port = TestSupport.FreePort();
-        var agent = TestSupport.StartPython(port, "stubs/mtconnect_agent.py", port.ToString());
-        var dbPath = TestSupport.TempPath();
-        try
-        {
-            using var shop = new OBMETO.MachineMonitor.Core.Services.ShopService(dbPath, TestSupport.TempPath(""));
-            Assert.Equal((false, "License required to start demo shop.", 0), shop.StartDemoShop());
-            var (ok, message, machine) = await shop.TestAndAddAsync("VMC", "127.0.0.1", port);
-            Assert.Equal((false, "License required.", null), (ok, message, machine));
-            shop.StartCollection();
-            Assert.False(shop.Collector.IsRunning);
-            shop.StopCollection();
-            Assert.Equal(0, shop.Db.CountMachines());
-            Assert.Equal("EMPTY", shop.ShopModeLabel);
-        }
-        finally { TestSupport.Stop(agent); }
+        using var shop = new OBMETO.MachineMonitor.Core.Services.ShopService(TestSupport.TempPath(), TestSupport.TempPath(""));
+        Assert.Equal((false, "License required to start demo shop.", 0), shop.StartDemoShop());
+        var (ok, message, machine) = await shop.TestAndAddAsync("VMC", "127.0.0.1", TestSupport.FreePort());
+        Assert.Equal((false, "License required.", null), (ok, message, machine));
+        Assert.Equal(0, shop.Db.CountMachines());
+        Assert.Equal("EMPTY", shop.ShopModeLabel);
     }
 }

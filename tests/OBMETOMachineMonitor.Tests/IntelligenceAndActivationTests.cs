@@ -1,7 +1,9 @@
+using OBMETO.MachineMonitor.Core.Collection;
 using OBMETO.MachineMonitor.Core.Data;
 using OBMETO.MachineMonitor.Core.Intelligence;
 using OBMETO.MachineMonitor.Core.Licensing;
 using OBMETO.MachineMonitor.Core.MtConnect;
+using OBMETO.MachineMonitor.Core.Support;
 
 namespace OBMETO.MachineMonitor.Tests;
 
@@ -60,6 +62,21 @@ public class IntelligenceAndActivationTests
         Assert.Equal("Intelligence locked — activate a Pro license.", report.Summary);
         Assert.Equal("Feature gated", Assert.Single(report.Insights).Title);
         Assert.False(report.UsedLlm);
+    }
+
+    [Fact]
+    public void Support_report_shows_the_saved_ai_settings_but_never_the_api_key()
+    {
+        using var db = new MonitorDatabase(TestSupport.TempPath());
+        var ai = Ai(TestSupport.FreePort(), model: "shop-model");
+        ai.ApiKey = "key-that-stays-private";
+        new OpenAiCompatibleLlmClient(db).Save(ai);
+        var license = new LicenseService(TestSupport.TempPath(""));
+        using var collector = new CollectorHost(db, license);
+
+        var text = DiagnosticsExport.BuildTextReport(db, license, collector);
+        Assert.Contains($"ai.base_url={ai.Endpoint}\nai.model=shop-model\nai.enabled=True", text.Replace("\r", ""));
+        Assert.DoesNotContain("key-that-stays-private", text);
     }
 
     [Fact]

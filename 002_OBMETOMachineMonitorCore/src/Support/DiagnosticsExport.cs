@@ -2,6 +2,7 @@ using System.IO.Compression;
 using System.Text;
 using OBMETO.MachineMonitor.Core.Collection;
 using OBMETO.MachineMonitor.Core.Data;
+using OBMETO.MachineMonitor.Core.Intelligence;
 using OBMETO.MachineMonitor.Core.Licensing;
 
 namespace OBMETO.MachineMonitor.Core.Support;
@@ -88,9 +89,18 @@ public static class DiagnosticsExport
         sb.AppendLine();
 
         sb.AppendLine("== App Settings (redacted) ==");
+        // The AI settings are one JSON value under "ai.settings", which also holds the API key, so
+        // only its endpoint, model and enabled flag are read out of it.
+        var ai = new OpenAiCompatibleLlmClient(db).Load();
         foreach (var key in SafeSettingKeys(db))
         {
-            var raw = db.GetSetting(key) ?? "";
+            var raw = key switch
+            {
+                "ai.base_url" => ai.Endpoint,
+                "ai.model" => ai.Model,
+                "ai.enabled" => ai.Enabled.ToString(),
+                _ => db.GetSetting(key) ?? ""
+            };
             // A key is hidden when it contains any listed fragment, so "smtp.password_hint" and
             // "api_token" are redacted too.
             sb.AppendLine(IsSensitiveKey(key) ? $"{key}=***REDACTED***" : $"{key}={Sanitize(raw)}");
