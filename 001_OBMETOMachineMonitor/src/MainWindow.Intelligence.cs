@@ -71,7 +71,7 @@ public partial class MainWindow
     private void PopulateMachineFilters()
     {
         // Forces a fresh snapshot so machines added since startup appear in both filters.
-        var machines = App.Shop.GetShopSnapshot().Machines.ToList();
+        var machines = App.Shop.GetShopSnapshot(includeDowntimePareto: false).Machines.ToList();
         // Id 0 is the "All machines" sentinel placed first; both performance and report filters
         // share this one list.
         var all = new OBMETO.MachineMonitor.Core.Domain.MachineRecord { Id = 0, Name = "All machines" };

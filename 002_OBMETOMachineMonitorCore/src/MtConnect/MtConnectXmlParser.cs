@@ -115,6 +115,7 @@ public static class MtConnectXmlParser
                 // Container elements are skipped even when they carry a dataItemId.
                 if (q == "Header" || q == "Events" || q == "MTConnectStreams" || q == "Streams" || q == "Samples" ||
                     q == "DeviceStream" || q == "ComponentStream" || q == "Conditions") continue;
+                var category = GuessCategory(device.Parent?.Name.LocalName);
 
                 observations.Add(new MtConnectObservation
                 {
@@ -122,12 +123,12 @@ public static class MtConnectXmlParser
                     Name = device.Attribute("name")?.Value,
                     // Stream elements name the type in PascalCase (EmergencyStop = EMERGENCY_STOP).
                     Type = device.Attribute("type")?.Value ?? System.Text.RegularExpressions.Regex.Replace(q, "(?<=[a-z0-9])(?=[A-Z])", "_").ToUpperInvariant(),
-                    Category = GuessCategory(device.Parent?.Name.LocalName),
+                    Category = category,
                     Timestamp = device.Attribute("timestamp")?.Value,
                     Sequence = device.Attribute("sequence")?.Value,
                     // A condition's level (Normal, Warning, Fault, Unavailable) is its element name;
                     // its text is only the message.
-                    Value = GuessCategory(device.Parent?.Name.LocalName) == "CONDITION" ? q.ToUpperInvariant() : device.Value.Trim()
+                    Value = category == "CONDITION" ? q.ToUpperInvariant() : device.Value.Trim()
                 });
             }
 
