@@ -87,7 +87,7 @@ private void BindPerformance(PeriodAnalyticsSnapshot snap)
             ? snap.RecurringDowntimePatterns.ToList()
             : new List<string> { "No data yet." };
         PerfDowntimeByDay.ItemsSource = snap.DowntimeByDay.Count > 0
-            ? snap.DowntimeByDay.Select(d => $"{d.Day.ToLocalTime():MMM d}: {d.Minutes:0.0} min").ToList()
+            ? snap.DowntimeByDay.Select(d => $"{d.Day:MMM d}: {d.Minutes:0.0} min").ToList()
             : new List<string> { "No data yet." };
         PerfShiftList.ItemsSource = snap.Shifts.Count > 0
             ? snap.Shifts.Select(s =>
