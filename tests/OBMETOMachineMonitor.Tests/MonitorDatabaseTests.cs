@@ -77,6 +77,20 @@ public sealed class MonitorDatabaseTests : IDisposable
             Assert.All(cycles, c => Assert.InRange(c.DurationSeconds, 5, 4 * 3600));
         }
         Assert.NotEmpty(new BenchmarkEngine(_db).BuildShop(_db.GetMachines(), now.AddHours(-7), now));
+
+        // A rebuild past the 5000-row cap keeps the stored cycles older than the rows it read.
+        var live = AddLive("Lathe");
+        var t0 = now.AddDays(-2);
+        void Parts(int from, int to)
+        {
+            for (var i = from; i < to; i++)
+                _db.InsertMachineData(live, t0.AddSeconds(10 * i), new Dictionary<string, string> { ["PART_COUNT"] = i.ToString() });
+        }
+        Parts(0, 200);
+        engine.RebuildCyclesForMachine(live, t0, now);
+        Parts(200, 5300);
+        engine.RebuildCyclesForMachine(live, t0, now);
+        Assert.Equal(t0.AddSeconds(10), _db.GetCycles(live, t0, now)[0].EndedAt);
     }
 
     [Fact]

@@ -79,4 +79,15 @@ public class MtConnectParsingTests
         Assert.Equal(estop, map["EMERGENCY_STOP"]);
         Assert.Equal(expected, StateMapper.Map(map, connected));
     }
+
+    [Fact]
+    public void The_highest_sequence_wins_when_components_report_the_same_type()
+    {
+        var map = ObservationNormalizer.ToTypeMap(new[]
+        {
+            new MtConnectObservation { DataItemId = "path1_exec", Type = "EXECUTION", Sequence = "40", Value = "ACTIVE" },
+            new MtConnectObservation { DataItemId = "path2_exec", Type = "EXECUTION", Sequence = "7", Value = "READY" },
+        });
+        Assert.Equal("ACTIVE", map["EXECUTION"]);
+    }
 }

@@ -107,6 +107,16 @@ public sealed class PeriodAnalyticsTests : IDisposable
         Assert.Equal(4 * 2 * hours, snap.Capacity!.AvailableHours, 6);
         Assert.All(snap.Machines, r => Assert.Equal(2 * hours * 60, r.RunMinutes + r.IdleMinutes + r.DownMinutes, 6));
         Assert.False(snap.HasEnoughData);
+
+        // The shift's OEE averages only the machines that report one.
+        var withOee = _db.AddMachine(new MachineRecord { Name = "Lathe", IpAddress = "127.0.0.1", IdealCycleSeconds = 60, PartCount = "100" });
+        var withoutOee = _db.AddMachine(new MachineRecord { Name = "Saw", IpAddress = "127.0.0.1" });
+        foreach (var id in new[] { withOee, withoutOee })
+            _db.InsertEvent(new MachineEventRecord { MachineId = id, TsUtc = midnight.AddDays(-3), EventType = "STATE_CHANGE", FromState = "Idle", ToState = "Running" });
+        var shifts = new ShiftComparisonEngine(_db, new OeeEngine(_db));
+        var one = shifts.Compare(new[] { _db.GetMachine(withOee)! }, DateTime.Today.AddDays(-2)).Single().AverageOee;
+        Assert.NotNull(one);
+        Assert.Equal(one, shifts.Compare(new[] { _db.GetMachine(withOee)!, _db.GetMachine(withoutOee)! }, DateTime.Today.AddDays(-2)).Single().AverageOee);
     }
 
     [Fact]
@@ -119,11 +129,16 @@ public sealed class PeriodAnalyticsTests : IDisposable
             _db.StartDowntime(id, start.AddMinutes(60 * i), "ALARM", "Spindle load");
             _db.EndOpenDowntime(id, start.AddMinutes(60 * i + 10));
         }
+        _db.UpsertAlarm(id, "Fault", "SYSTEM", "Spindle load", true);
+        Thread.Sleep(50);
+        _db.UpsertAlarm(id, "Normal", null, null, false);
 
         var snap = _service.Build(LastHours(6));
 
         Assert.Contains(snap.Waste, w => w.Kind == "REPEATED_ALARMS" && w.Frequency == 4);
         Assert.Contains(snap.RecurringDowntimePatterns, p => p.StartsWith("Live mill:"));
         Assert.Equal(40, snap.DowntimePareto.Single(p => p.Reason == "ALARM").Minutes, 6);
+        // A cleared alarm still counts toward the period's alarm minutes.
+        Assert.True(snap.Machines.Single().AlarmMinutes > 0);
     }
 }

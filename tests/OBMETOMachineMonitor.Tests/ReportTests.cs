@@ -1,6 +1,7 @@
 using OBMETO.MachineMonitor.Core.Analytics;
 using OBMETO.MachineMonitor.Core.Collection;
 using OBMETO.MachineMonitor.Core.Data;
+using OBMETO.MachineMonitor.Core.Domain;
 using OBMETO.MachineMonitor.Core.Engines;
 using OBMETO.MachineMonitor.Core.Reporting;
 using UglyToad.PdfPig;
@@ -57,6 +58,10 @@ public sealed class ReportTests : IDisposable
         var lines = File.ReadAllLines(path);
         foreach (var name in new[] { "Mazak #1", "Mazak #2", "Mazak #3", "Mazak #4" })
             Assert.Contains(lines, l => l.StartsWith(name + ","));
+
+        // A path separator in a machine name stays out of the events file's path.
+        var cell = _db.AddMachine(new MachineRecord { Name = "Cell 1/2", IpAddress = "127.0.0.1" });
+        Assert.Equal(_dir, Path.GetDirectoryName(new ReportExporter(_db).ExportEventsCsv(cell, _dir)));
     }
 
     [Fact]

@@ -197,8 +197,8 @@ public sealed class AnalyticsOrchestrator
         _shifts.Compare(machines, dayLocal);
 
     /// <summary>
-    /// Minutes and seconds only: "m" does not carry hours, so a cycle of 1 h 2 min 5 s shows as
-    /// "2:05". Null shows as a dash.
+    /// Minutes and seconds, with hours in front from one hour up, so a cycle of 1 h 2 min 5 s shows
+    /// as "1:02:05". Null shows as a dash.
     /// </summary>
-    private static string Fmt(double? seconds) => seconds is { } s ? TimeSpan.FromSeconds(s).ToString(@"m\:ss") : "—";
+    private static string Fmt(double? seconds) => seconds is { } s ? TimeSpan.FromSeconds(s).ToString(s >= 3600 ? @"h\:mm\:ss" : @"m\:ss") : "—";
 }

@@ -14,7 +14,8 @@ public sealed class CycleDetectionEngine
 
     /// <summary>
     /// With persist=false this only counts cycles. Otherwise the window's stored cycles are deleted
-    /// before reinsertion, so reruns do not duplicate.
+    /// before reinsertion, so reruns do not duplicate. When the 5000-row cap cuts the series, only
+    /// the part it covers (after its first row) is replaced, so older stored cycles stay.
     /// </summary>
     public int RebuildCyclesForMachine(long machineId, DateTimeOffset from, DateTimeOffset to, bool persist = true)
     {
@@ -22,7 +23,7 @@ public sealed class CycleDetectionEngine
         var detected = DetectFromSeries(machineId, series);
         if (!persist) return detected.Count;
 
-        _db.DeleteCyclesForMachine(machineId, from, to);
+        _db.DeleteCyclesForMachine(machineId, series.Count >= 5000 ? series[0].ts.AddTicks(1) : from, to);
         foreach (var c in detected)
             _db.InsertCycle(c);
         return detected.Count;

@@ -117,7 +117,7 @@ public sealed class OpportunityEngine
     };
 
     private static string Fmt(double? seconds) =>
-        seconds is { } s ? TimeSpan.FromSeconds(s).ToString(@"m\:ss") : "—";
+        seconds is { } s ? TimeSpan.FromSeconds(s).ToString(s >= 3600 ? @"h\:mm\:ss" : @"m\:ss") : "—";
 
     private static string Humanize(string kind) => kind.Replace('_', ' ');
 }

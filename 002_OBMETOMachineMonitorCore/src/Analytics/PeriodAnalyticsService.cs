@@ -152,9 +152,9 @@ public sealed partial class PeriodAnalyticsService
 
     private double EstimateAlarmMinutes(long machineId, DateTimeOffset from, DateTimeOffset to)
     {
-        // Only alarms returned as active are counted. The filter keeps alarms that overlap the
+        // Active and cleared alarms are counted. The filter keeps alarms that overlap the
         // window, treating an open alarm as running until the window end.
-        var alarms = _db.GetAlarms(machineId, activeOnly: true)
+        var alarms = _db.GetAlarms(machineId)
             .Where(a => a.StartedAt <= to && (a.EndedAt ?? to) >= from);
         double sum = 0;
         foreach (var a in alarms)

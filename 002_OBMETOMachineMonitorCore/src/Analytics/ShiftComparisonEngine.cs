@@ -29,14 +29,14 @@ public sealed class ShiftComparisonEngine
             var oeeSum = 0.0;
             var downMin = 0.0;
             var n = 0;
+            var oeeCount = 0;
             foreach (var m in machines)
             {
                 // Each machine's OEE is computed separately per shift window.
                 var om = _oee.ComputeForMachine(m, from, to, "shift");
-                // Only machines with an availability count toward n, which also divides the OEE
-                // sum, so machines reporting OEE without availability skew the OEE average.
+                // Each average is taken over the machines that report that figure.
                 if (om.Availability is { } a) { avail += a; n++; }
-                if (om.Oee is { } o) oeeSum += o;
+                if (om.Oee is { } o) { oeeSum += o; oeeCount++; }
                 downMin += om.DownSeconds / 60.0;
             }
 
@@ -44,7 +44,7 @@ public sealed class ShiftComparisonEngine
             {
                 ShiftName = shift.Name,
                 AverageAvailability = n == 0 ? null : avail / n,
-                AverageOee = n == 0 ? null : oeeSum / Math.Max(1, n),
+                AverageOee = oeeCount == 0 ? null : oeeSum / oeeCount,
                 TotalDownMinutes = downMin,
                 MachineCount = machines.Count(),
                 Evidence = new[]

@@ -38,7 +38,7 @@ public sealed class WasteDetectionEngine
                 findings.Add(Finding(m, "EXCESSIVE_IDLE",
                     $"{holdLong.Count} idle/hold events ≥15 min associated with lost production time.",
                     holdLong.Count, holdLong.Sum(d => (d.DurationSeconds ?? 0) / 60.0),
-                    ConfidenceModel.FromSampleSize(holdLong.Count, 8, 3), idleHold.Take(5).Select(d => $"{d.StartedAt:MM-dd HH:mm} {d.Category} {(d.DurationSeconds ?? 0)/60.0:0.0} min").ToList()));
+                    ConfidenceModel.FromSampleSize(holdLong.Count, 8, 3), holdLong.Take(5).Select(d => $"{d.StartedAt:MM-dd HH:mm} {d.Category} {(d.DurationSeconds ?? 0)/60.0:0.0} min").ToList()));
             }
 
             // 1800 seconds is 30 minutes. A single event at or above this is enough to report.

@@ -11,7 +11,7 @@ namespace OBMETO.MachineMonitor.Core.Collection;
 public static class DemoShopBootstrapper
 {
     /// <summary>
-    /// IdealCycle is in seconds, and StartParts becomes the live part count.
+    /// IdealCycle is in seconds, and the history's part count starts 18 below StartParts.
     /// </summary>
     private sealed record DemoSpec(
         string Name,
@@ -121,8 +121,8 @@ public static class DemoShopBootstrapper
         var cursor = now.AddHours(-6);
         var state = MachineState.Idle;
         var program = spec.Program;
-        // History starts 18 parts below the live count, never below zero, and running samples
-        // count upward toward it. For example, a start of 42 gives 24.
+        // History starts 18 parts below StartParts, never below zero, and each running sample
+        // adds one part. For example, a start of 42 gives 24. The live row carries on from the last.
         var parts = Math.Max(0, spec.StartParts - 18);
         // Seeded from the machine id and the day of month, so the same id on the same day always
         // replays the same history.
@@ -239,13 +239,13 @@ public static class DemoShopBootstrapper
             db.EndOpenDowntime(m.Id, now);
         }
 
-        // The live row is forced to the spec's start state and parts, whatever the script's last
-        // segment was.
+        // The live row is forced to the spec's start state, whatever the script's last segment
+        // was, and keeps the history's last part count.
         db.UpdateMachineLive(
             m.Id,
             spec.StartState,
             program,
-            spec.StartParts.ToString(),
+            parts.ToString(),
             ExecutionFor(spec.StartState),
             "AUTOMATIC",
             "AVAILABLE",
@@ -253,8 +253,9 @@ public static class DemoShopBootstrapper
             now);
 
         // Alarm and Idle starts get a current downtime and alert backdated 12 and 26 minutes, with
-        // the idle alert 8 minutes back.
-        if (spec.StartState == MachineState.Alarm)
+        // the idle alert 8 minutes back. A script that already ends in Alarm left its downtime
+        // open and its alert raised, so neither is added a second time.
+        if (spec.StartState == MachineState.Alarm && state != MachineState.Alarm)
         {
             db.UpsertAlarm(m.Id, "Fault", "SYSTEM", "Tool life / load alarm (demo)", true);
             db.StartDowntime(m.Id, now.AddMinutes(-12), "ALARM", "Tool life / load alarm (demo)");

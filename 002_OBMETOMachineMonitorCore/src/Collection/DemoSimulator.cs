@@ -100,7 +100,7 @@ public sealed class DemoSimulator
             null, DateTimeOffset.UtcNow);
         _db.InsertMachineData(m.Id, DateTimeOffset.UtcNow, detail);
         if (newState == MachineState.Alarm)
-            _db.UpsertAlarm(m.Id, "Fault", "SYSTEM", detailText ?? "Demo alarm condition", true);
+            _db.UpsertAlarm(m.Id, "Fault", "SYSTEM", DetailFor(newState, personality) ?? "Demo alarm condition", true);
         else
             _db.UpsertAlarm(m.Id, "Normal", null, null, false);
 

@@ -10,14 +10,19 @@ public static class ObservationNormalizer
     {
         // Keys are upper-cased below as well, so case variants of a type share one entry.
         var map = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        var sequences = new Dictionary<string, long>();
         foreach (var o in observations)
         {
             var key = (o.Type ?? "").ToUpperInvariant();
             if (string.IsNullOrEmpty(key)) continue;
-            // An entry is overwritten only when the new sequence parses as a number; otherwise the
-            // first value seen is kept.
-            if (!map.ContainsKey(key) || long.TryParse(o.Sequence, out _))
+            // An entry is overwritten only when the new sequence parses as a number and is not
+            // older than the one kept; otherwise the first value seen is kept.
+            var hasSequence = long.TryParse(o.Sequence, out var sequence);
+            if (!map.ContainsKey(key) || hasSequence && (!sequences.TryGetValue(key, out var kept) || sequence >= kept))
+            {
                 map[key] = o.Value;
+                if (hasSequence) sequences[key] = sequence;
+            }
             if (string.Equals(o.Category, "CONDITION", StringComparison.OrdinalIgnoreCase))
             {
                 var v = (o.Value ?? "").ToUpperInvariant();

@@ -163,7 +163,7 @@ public static class MtConnectDiagnostics
         {
             EndpointUrl = endpoint,
             Host = uri.Host,
-            Port = uri.IsDefaultPort ? 80 : uri.Port, LocalIpHint = localIpHint,
+            Port = uri.Port, LocalIpHint = localIpHint,
             HostReachable = true,
             ProbeOk = true,
             CurrentOk = current?.Success ?? false,

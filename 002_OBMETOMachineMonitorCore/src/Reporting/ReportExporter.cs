@@ -170,8 +170,9 @@ public sealed class ReportExporter
     {
         Directory.CreateDirectory(directory);
         var machineName = _db.GetMachine(machineId)?.Name ?? machineId.ToString();
-        // The machine name goes into the file name as is. Characters that are invalid in a path
-        // will make the write fail.
+        // Characters that are invalid in a file name, path separators among them, become '_' so
+        // the file stays in the directory.
+        foreach (var c in Path.GetInvalidFileNameChars()) machineName = machineName.Replace(c, '_');
         var path = Path.Combine(directory, $"obmeto-events-{machineName}-{DateTime.Now:yyyyMMdd-HHmmss}.csv");
         var sb = new System.Text.StringBuilder();
         sb.AppendLine("TimestampLocal,EventType,FromState,ToState,Program,Detail");

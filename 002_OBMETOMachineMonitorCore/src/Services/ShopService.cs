@@ -151,9 +151,9 @@ public sealed class ShopService : IDisposable
     private void StartNotifier()
     {
         // A loop that is still running is reused, so calling StartCollection twice never starts a
-        // second notifier. After StopCollection the old loop finishes and a later start creates a
-        // fresh token source.
-        if (_notifyLoop is { IsCompleted: false })
+        // second notifier. After StopCollection the old loop is left to finish on its cancelled
+        // token and a later start creates a fresh token source and loop.
+        if (_notifyLoop is { IsCompleted: false } && _notifyCts is { IsCancellationRequested: false })
             return;
         _notifyCts = new CancellationTokenSource();
         var ct = _notifyCts.Token;
@@ -237,9 +237,8 @@ public sealed class ShopService : IDisposable
         var topDowntime = new List<(string Category, double Seconds)>();
         if (includeDowntimePareto && machineIds.Count > 0)
         {
-            // Today starts at UTC midnight, not local midnight, so in a non-UTC zone the window
-            // can start on a different local day.
-            var since = DateTimeOffset.UtcNow.Date;
+            // Today starts at local midnight (Date has kind Unspecified, read as local time).
+            var since = DateTimeOffset.Now.Date;
             var downtime = Db.GetDowntime(null, since, DateTimeOffset.UtcNow)
                 .Where(d => machineIds.Contains(d.MachineId));
             topDowntime = downtime
@@ -374,12 +373,10 @@ public sealed class ShopService : IDisposable
     private OBMETO.MachineMonitor.Core.Domain.CommandCenterSnapshot? _commandCenterCache;
     private DateTimeOffset _commandCenterCacheAt = DateTimeOffset.MinValue;
 
-    /// <summary>
-    /// The notifier token is not cancelled here, so StopCollection should come before Dispose;
-    /// otherwise the loop can keep using the disposed database.
-    /// </summary>
+    /// <summary>Stops the collector and the notifier loop, then closes the database.</summary>
     public void Dispose()
     {
+        _notifyCts?.Cancel();
         Collector.Dispose();
         Db.Dispose();
     }

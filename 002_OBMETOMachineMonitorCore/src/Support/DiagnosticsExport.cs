@@ -123,8 +123,8 @@ public static class DiagnosticsExport
 
     public static string WriteZip(MonitorDatabase db, ILicenseService license, CollectorHost collector, string destinationZipPath, string? extraNotes = null)
     {
-        // A bare file name gives an empty directory, which CreateDirectory rejects.
-        var dir = Path.GetDirectoryName(destinationZipPath)!;
+        // The full path is used, so a bare file name lands in the current directory.
+        var dir = Path.GetDirectoryName(Path.GetFullPath(destinationZipPath))!;
         Directory.CreateDirectory(dir);
         // Deleting first is needed because ZipArchiveMode.Create fails on an existing file.
         if (File.Exists(destinationZipPath)) File.Delete(destinationZipPath);
