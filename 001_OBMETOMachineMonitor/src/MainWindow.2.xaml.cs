@@ -290,7 +290,7 @@ public partial class MainWindow : Window
             if (DemoPanelBody != null)
                 DemoPanelBody.Text = "Starts four sample machines with live state changes — no shop network required. Practice data never mixes with live shop data.";
             if (StartDemoButton != null) StartDemoButton.Visibility = Visibility.Visible;
-            if (StopDemoButton != null) StopDemoButton.Visibility = Visibility.Visible;
+            if (StopDemoButton != null) StopDemoButton.Visibility = Visibility.Collapsed;
         }
     }
 
@@ -419,8 +419,9 @@ public partial class MainWindow : Window
         else if (all.Count > 0 && DetailMachineCombo.SelectedItem == null)
             DetailMachineCombo.SelectedIndex = 0;
 
+        // Events apply only to the machine they were loaded for; a pick made during the pass keeps its own.
         if (board.DetailEvents is { } detailEvents &&
-            DetailMachineCombo.SelectedItem is MachineRecord sel)
+            DetailMachineCombo.SelectedItem is MachineRecord sel && sel.Id == board.DetailId)
         {
             ApplyDetailEvents(sel, detailEvents);
         }

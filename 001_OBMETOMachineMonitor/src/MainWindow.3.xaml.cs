@@ -264,7 +264,7 @@ public partial class MainWindow : Window
         // Any scan still running is cancelled before its token source is replaced, so only the
         // newest scan keeps going.
         _scanCts?.Cancel();
-        _scanCts = new CancellationTokenSource();
+        var scanCts = _scanCts = new CancellationTokenSource();
         StatusText.Text = "Scanning…";
         var progress = new Progress<string>(s => StatusText.Text = s);
         try
@@ -276,7 +276,8 @@ public partial class MainWindow : Window
         }
         catch (OperationCanceledException)
         {
-            StatusText.Text = "Scan cancelled.";
+            // A scan cancelled by a newer one leaves the status to that scan.
+            if (scanCts == _scanCts) StatusText.Text = "Scan cancelled.";
         }
         catch (Exception ex)
         {

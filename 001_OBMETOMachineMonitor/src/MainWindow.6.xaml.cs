@@ -94,7 +94,8 @@ public partial class MainWindow : Window
         PeriodAnalyticsSnapshot? Period,
         IReadOnlyList<MachineEventRecord>? DetailEvents,
         ViewPreferences Prefs,
-        IReadOnlyList<AlertRecord>? Recent = null)
+        IReadOnlyList<AlertRecord>? Recent = null,
+        long? DetailId = null)
     {
         /// <summary>Every machine, demo rows included, in id order.</summary>
         public static List<MachineRecord> LoadMachines(ShopService shop) => shop.Db.GetMachines();
@@ -107,7 +108,7 @@ public partial class MainWindow : Window
             long? detailId, IReadOnlyList<MachineEventRecord>? events) =>
             new(shop.GetShopSnapshot(), machines.Where(m => !m.IsDemo).ToList(), shop.ShopModeLabel,
                 machines.Count(m => m.IsDemo), machines.Count, shop.Collector.Status, null, null,
-                events, prefs);
+                events, prefs, DetailId: detailId);
 
         /// <summary>The whole board: today's command center and period analytics, and the latest 200 alerts.</summary>
         public static ShopBoardData Build(ShopService shop, ViewPreferences prefs) =>

@@ -126,10 +126,11 @@ public partial class MainWindow : Window
             var (events, snap) = await Task.Run(() =>
                 (shop.GetMachineEvents(machineId, DateRangePreset.Today), shop.GetPeriodAnalytics(DateRangePreset.Today))).ConfigureAwait(true);
 
-            // The selection may change during the await; events are applied only if the same
-            // machine is still selected.
-            if (DetailMachineCombo.SelectedItem is MachineRecord current && current.Id == machineId)
-                ApplyDetailEvents(current, events);
+            // The selection may change during the await; events and panels are applied only if
+            // the same machine is still selected.
+            if (DetailMachineCombo.SelectedItem is not MachineRecord current || current.Id != machineId)
+                return;
+            ApplyDetailEvents(current, events);
 
             // Missing snapshot or no row for this machine falls back to "No data yet" in each
             // panel.
@@ -152,13 +153,14 @@ public partial class MainWindow : Window
                 ? $"Opportunities\n{opportunity.Title}\nScore {opportunity.RankScore:0.0} · {opportunity.PotentialMinutesPerDay:0.0} min/day"
                 : "Opportunities\nNo data yet.";
         }
-        catch
+        catch (Exception ex)
         {
-            DetailPerfText.Text = "Performance\nNo data yet.";
-            DetailOeeText.Text = "OEE\nNo data yet.";
-            DetailDtText.Text = "Downtime\nNo data yet.";
-            DetailInsightText.Text = "Insights\nNo data yet.";
-            DetailOppText.Text = "Opportunities\nNo data yet.";
+            StartupCrashLog.Error(nameof(RefreshMachineDetailAnalyticsAsync), ex);
+            DetailPerfText.Text = "Performance\nCould not load: " + ex.Message;
+            DetailOeeText.Text = "OEE\nCould not load.";
+            DetailDtText.Text = "Downtime\nCould not load.";
+            DetailInsightText.Text = "Insights\nCould not load.";
+            DetailOppText.Text = "Opportunities\nCould not load.";
         }
     }
 

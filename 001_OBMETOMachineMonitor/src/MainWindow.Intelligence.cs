@@ -161,6 +161,8 @@ public partial class MainWindow
     private OBMETO.MachineMonitor.Core.Analytics.PeriodAnalyticsSnapshot? _lastPerfSnap;
     private OBMETO.MachineMonitor.Core.Analytics.PeriodAnalyticsSnapshot? _lastOppSnap;
     private ReportDocument? _lastReportDoc;
+    /// <summary>The summary RefreshInsightsPanel wrote last, which its next pass may replace.</summary>
+    private string _insightSummaryAuto = "";
 
     internal void RefreshPerformance(bool force)
     {

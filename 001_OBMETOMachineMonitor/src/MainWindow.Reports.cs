@@ -87,9 +87,8 @@ public partial class MainWindow
         var machineId = SelectedMachineId(ReportMachineFilter);
         doc = App.Shop.BuildReport(kind, snap, machineId);
         // An insufficient-data document still returns true, with the message in error. Callers
-        // have to check error as well as the return value. The preview is only empty when it
-        // formats to whitespace, which includes a header, so this inner branch rarely fires.
-        if (doc.InsufficientData && string.IsNullOrWhiteSpace(FormatReportPreview(doc, snap)))
+        // have to check error as well as the return value.
+        if (doc.InsufficientData)
         {
             error = string.IsNullOrWhiteSpace(doc.EmptyMessage) ? "Not enough data for this report." : doc.EmptyMessage;
             return true;

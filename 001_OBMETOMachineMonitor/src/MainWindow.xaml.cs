@@ -166,12 +166,12 @@ private void BindPerformance(PeriodAnalyticsSnapshot snap)
                         Confidence = ""
                     }
                 };
-            // The summary is overwritten only while it is blank or still shows a "Nothing…"
-            // placeholder, so any other text already there is kept.
-            if (string.IsNullOrWhiteSpace(InsightSummary.Text) ||
+            // The summary is overwritten only while it is blank, shows a "Nothing…" placeholder or
+            // the text this refresh wrote last, so an Analyze shop summary is kept.
+            if (string.IsNullOrWhiteSpace(InsightSummary.Text) || InsightSummary.Text == _insightSummaryAuto ||
                 InsightSummary.Text.StartsWith("Nothing", StringComparison.OrdinalIgnoreCase))
             {
-                InsightSummary.Text = !snap.HasEnoughData
+                InsightSummary.Text = _insightSummaryAuto = !snap.HasEnoughData
                     ? (string.IsNullOrWhiteSpace(snap.InsufficientReason)
                         ? "No data yet — tap Analyze shop after machines are collecting."
                         : snap.InsufficientReason)
@@ -298,7 +298,7 @@ private void BindPerformance(PeriodAnalyticsSnapshot snap)
             // The document is cached only after a successful build.
             _lastReportDoc = doc;
             ReportPreviewBox.Text = FormatReportPreview(doc, analytics);
-            StatusText.Text = "Preview ready · " + doc.ModeLabel + " · " + doc.Title;
+            StatusText.Text = (error.Length > 0 ? error : "Preview ready") + " · " + doc.ModeLabel + " · " + doc.Title;
         }
         catch (Exception ex)
         {

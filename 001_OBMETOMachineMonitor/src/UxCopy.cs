@@ -35,12 +35,12 @@ internal static class UxCopy
         $"Your current plan doesn’t include permission to {FeatureAction(feature)}.\n\nOpen the License tab to activate a plan, or visit the store to upgrade.";
 
     /// <summary>
-    /// Keyed on the mode label text; any label other than "DEMO" or "LIVE SHOP" gets the idle
-    /// prompt.
+    /// Keyed on the mode label text; any label other than "DEMO" (or PRACTICE) or "LIVE SHOP" gets
+    /// the idle prompt.
     /// </summary>
     public static string StatusForMode(string modeLabel, int demoCount, string? collectorStatus) => modeLabel switch
     {
-        "DEMO" => $"Practice mode · {demoCount} sample machine(s) · data is simulated, not your real shop",
+        "DEMO" or PracticeMode => $"Practice mode · {demoCount} sample machine(s) · data is simulated, not your real shop",
         "LIVE SHOP" => $"Live shop · {collectorStatus} · reading machines on your network (read-only)",
         _ => "Ready when you are · Start Demo Shop to tour, or Connect a machine"
     };
