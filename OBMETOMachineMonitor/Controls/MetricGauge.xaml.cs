@@ -144,8 +144,6 @@ public partial class MetricGauge : UserControl
 
         var start = Polar(startDeg);
         var end = Polar(startDeg + sweepDeg);
-        // ArcSegment sees only the endpoints, so sweeps over 180° must request the large arc.
-        var large = sweepDeg > 180 ? 1 : 0;
         var figure = new PathFigure
         {
             StartPoint = start,
@@ -156,7 +154,8 @@ public partial class MetricGauge : UserControl
                 {
                     Point = end,
                     Size = new Size(r, r),
-                    IsLargeArc = large == 1,
+                    // ArcSegment sees only the endpoints, so sweeps over 180° must request the large arc.
+                    IsLargeArc = sweepDeg > 180,
                     SweepDirection = SweepDirection.Clockwise
                 }
             }
