@@ -52,7 +52,7 @@ public partial class MainWindow : Window
             // The combo selection wins; the stored machine id is used only while tab 7 is showing,
             // so other tabs pass null and the light build picks a default.
             var detailId = DetailMachineCombo.SelectedItem is MachineRecord sel
-                ? (long?)sel.Id
+                ? sel.Id
                 : (Tabs.SelectedIndex == 7 ? _selectedMachineId : null);
             var wantDetail = Tabs.SelectedIndex == 7;
 
