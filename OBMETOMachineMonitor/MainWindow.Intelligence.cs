@@ -179,7 +179,7 @@ public partial class MainWindow
             // throws.
             _lastPerfSnap = snap;
             BindPerformance(snap);
-            RefreshDowntimeLegacy(snap);
+            RefreshDowntimeGrid(snap);
         }
         catch (Exception ex)
         {

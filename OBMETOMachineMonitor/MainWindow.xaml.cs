@@ -117,7 +117,7 @@ private void BindPerformance(PeriodAnalyticsSnapshot snap)
     /// Rows still open have no duration, so their minutes are measured up to the current time. For
     /// example, a stop begun 90 seconds ago shows 1.5 and grows on each refresh.
     /// </summary>
-    private void RefreshDowntimeLegacy(PeriodAnalyticsSnapshot snap)
+    private void RefreshDowntimeGrid(PeriodAnalyticsSnapshot snap)
     {
         var r = snap.Range;
         var mid = SelectedMachineId(PerfMachineFilter);
