@@ -7,7 +7,7 @@ namespace OBMETO.MachineMonitor.Core.Analytics;
 
 /// <summary>
 /// Orchestrates manufacturing-improvement analytics as SUPPLEMENTAL outputs.
-/// Original OEE layers and existing diagnostics remain intact (WI-20 preservation).
+/// Original OEE layers and existing diagnostics remain intact.
 /// </summary>
 public sealed class AnalyticsOrchestrator
 {

@@ -4,7 +4,7 @@ using OBMETO.MachineMonitor.Core.Engines;
 
 namespace OBMETO.MachineMonitor.Core.Analytics;
 
-/// <summary>Job / work-order level risk and projection tier B (INFERRED / ESTIMATED).</summary>
+/// <summary>Job / work-order level risk and projection (INFERRED / ESTIMATED).</summary>
 public sealed class JobRiskEngine
 {
     private readonly MonitorDatabase _db;
@@ -156,7 +156,7 @@ public sealed class JobScoreEngine
     }
 }
 
-/// <summary>One row per active machine for NEXT SHIFT — composite from tiers A/B/D.</summary>
+/// <summary>One row per active machine for NEXT SHIFT — composite score.</summary>
 public sealed class MachineScorecardEngine
 {
     private readonly OeeEngine _oee;
