@@ -15,7 +15,7 @@ public sealed class ProductionTargetEngine
         DateTimeOffset now)
     {
         var targets = _db.GetProductionTargets();
-        var result = new System.Collections.Generic.List<ProductionTargetStatus>();
+        var result = new List<ProductionTargetStatus>();
         // Elapsed time is floored at one hour so a shift just started does not project from a tiny
         // denominator.
         var elapsedHours = Math.Max(1.0, (now - shiftStart).TotalHours);

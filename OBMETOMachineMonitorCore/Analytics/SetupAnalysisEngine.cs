@@ -24,7 +24,7 @@ public sealed class SetupAnalysisEngine
                 .OrderBy(e => e.TsUtc)
                 .ToList();
 
-            var setupDurations = new System.Collections.Generic.List<double>();
+            var setupDurations = new List<double>();
             string? lastProgram = null;
             DateTimeOffset? setupStart = null;
 

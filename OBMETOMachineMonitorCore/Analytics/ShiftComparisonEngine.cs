@@ -19,7 +19,7 @@ public sealed class ShiftComparisonEngine
         DateTime dayLocal)
     {
         var shifts = _db.GetShifts().Where(s => s.Enabled).ToList();
-        var result = new System.Collections.Generic.List<InsightLikeShift>();
+        var result = new List<InsightLikeShift>();
         if (shifts.Count == 0) return result;
 
         foreach (var shift in shifts)
