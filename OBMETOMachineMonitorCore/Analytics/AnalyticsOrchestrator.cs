@@ -87,7 +87,7 @@ public sealed class AnalyticsOrchestrator
 
         // Running, Idle, Down and Alarm cover disjoint state sets. A machine whose state is in
         // none of them is not counted in any total.
-        var snap = new CommandCenterSnapshot
+        return new CommandCenterSnapshot
         {
             Mode = modeLabel,
             Running = target.Count(m => m.CurrentState == MachineState.Running),
@@ -107,8 +107,6 @@ public sealed class AnalyticsOrchestrator
             DataQuality = quality,
             LossBanner = lossBanner,
         };
-
-        return snap;
     }
 
     public InsightReport ToInsightReport(CommandCenterSnapshot snap)

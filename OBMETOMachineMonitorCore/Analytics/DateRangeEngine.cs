@@ -67,8 +67,7 @@ public static class DateRangeEngine
         if (duration <= TimeSpan.Zero)
             duration = TimeSpan.FromDays(1);
 
-        var currentFrom = current.From;
-        var prevTo = currentFrom;
+        var prevTo = current.From;
         var prevFrom = prevTo - duration;
         return new AnalyticsDateRange
         {
