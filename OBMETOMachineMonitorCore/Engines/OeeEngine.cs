@@ -75,9 +75,8 @@ public sealed class OeeEngine
         // unchanged, so run + idle + down can come to more than the window length.
         if (reasoned > down) down = reasoned;
 
-        double idealSeconds = 1;
         // The 1-second floor stops a division by zero when from equals to.
-        double planned = Math.Max(idealSeconds, (to - from).TotalSeconds);
+        double planned = Math.Max(1, (to - from).TotalSeconds);
         // The upper limit of 1.5 lets availability go above 1 if run somehow exceeds the window;
         // it is not capped at 1.
         double availability = Math.Clamp(run / planned, 0, 1.5);
