@@ -97,21 +97,21 @@ public sealed class OeeEngine
 
         // Quality = good / total. Uses manual breakdown when provided; otherwise N/A.
         double? quality = null;
-        string qualityNote = "Availability=CALCULATED from STATE_CHANGE timeline (run/planned). " +
-                             "PartCount=OBSERVED snapshot (not period delta). ";
-        if (machine.IdealCycleSeconds is > 0) qualityNote += "IdealCycle=USER CONFIGURED. ";
+        string notes = "Availability=CALCULATED from STATE_CHANGE timeline (run/planned). " +
+                       "PartCount=OBSERVED snapshot (not period delta). ";
+        if (machine.IdealCycleSeconds is > 0) notes += "IdealCycle=USER CONFIGURED. ";
         // Quality needs both manual counts; good 90 and scrap 10 give 0.9, and a total of 0 leaves
         // it null.
         if (machine.PartsGoodManual is { } good && machine.PartsScrapManual is { } scrap && (good + scrap) > 0)
         {
             quality = (double)good / (good + scrap);
-            qualityNote += $"Quality=MANUAL good/scrap ({good}/{good + scrap}). ";
+            notes += $"Quality=MANUAL good/scrap ({good}/{good + scrap}). ";
         }
         else
         {
-            qualityNote += "Quality=N/A (no scrap source). ";
+            notes += "Quality=N/A (no scrap source). ";
         }
-        if (performance.HasValue) qualityNote += "Performance=ESTIMATED (ideal×parts/run). ";
+        if (performance.HasValue) notes += "Performance=ESTIMATED (ideal×parts/run). ";
 
         // OEE = A × P × Q when all three are known; A × P when Quality is unknown.
         double? oee = null;
@@ -122,17 +122,17 @@ public sealed class OeeEngine
             // Without Quality, OEE is A × P alone; the note records this because the figure is not
             // comparable with a three-factor OEE.
             oee = availability * performance.Value;
-            qualityNote += "OEE=Availability×Performance (Quality omitted).";
+            notes += "OEE=Availability×Performance (Quality omitted).";
         }
         else
-            qualityNote += "Performance unavailable without ideal cycle time and part counts.";
+            notes += "Performance unavailable without ideal cycle time and part counts.";
 
         var m = new OeeMetricRecord
         {
             MachineId = machine.Id, PeriodType = periodType, PeriodStart = from, PeriodEnd = to,
             Availability = availability, Performance = performance, Quality = quality, Oee = oee,
             RunSeconds = run, IdleSeconds = idle, DownSeconds = down, PartsTotal = parts,
-            Notes = qualityNote.Trim()
+            Notes = notes.Trim()
         };
         // The result is saved before it is returned, so every call writes a record.
         _db.SaveOee(m);
