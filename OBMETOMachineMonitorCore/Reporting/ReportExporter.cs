@@ -133,8 +133,8 @@ public sealed class ReportExporter
             var analytics = new AnalyticsOrchestrator(_db, oeeEngine);
             // Counts as a live shop when at least one machine is not a demo machine. That flag
             // picks both the mode label and the argument passed to the orchestrator.
-            var machines = _db.GetMachines().Any(m => !m.IsDemo);
-            var bundle = analytics.BuildCommandCenter(machines ? "LIVE SHOP" : "DEMO", machines);
+            var hasLive = _db.GetMachines().Any(m => !m.IsDemo);
+            var bundle = analytics.BuildCommandCenter(hasLive ? "LIVE SHOP" : "DEMO", hasLive);
             var rank = 1;
             foreach (var o in bundle.TopOpportunities)
             {
