@@ -35,7 +35,7 @@ public static class ReportBuilder
         // takes priority over the snapshot's own insufficiency reason.
         var emptyMessage = ResolveEmptyMessage(snap, insufficient, noMachine: machines.Count == 0 && machineId is not null);
 
-        var document = new ReportDocument
+        return new ReportDocument
         {
             Kind = kind,
             Title = TitleFor(kind),
@@ -59,8 +59,6 @@ public static class ReportBuilder
                 ? [EmptySection(emptyMessage)]
                 : BuildSections(snap, kind, machines, machineId),
         };
-
-        return document;
     }
 
     /// <summary>
