@@ -106,29 +106,29 @@ public static class MtConnectXmlParser
 
             // Every descendant is scanned. Only elements with a non-empty dataItemId attribute
             // become observations.
-            foreach (var device in root.Descendants())
+            foreach (var element in root.Descendants())
             {
                 // Skip container nodes; look for leaf value nodes carrying dataItemId
-                var dataItemId = device.Attribute("dataItemId")?.Value;
+                var dataItemId = element.Attribute("dataItemId")?.Value;
                 if (string.IsNullOrEmpty(dataItemId)) continue;
-                var q = device.Name.LocalName;
+                var localName = element.Name.LocalName;
                 // Container elements are skipped even when they carry a dataItemId.
-                if (q == "Header" || q == "Events" || q == "MTConnectStreams" || q == "Streams" || q == "Samples" ||
-                    q == "DeviceStream" || q == "ComponentStream" || q == "Conditions") continue;
-                var category = GuessCategory(device.Parent?.Name.LocalName);
+                if (localName == "Header" || localName == "Events" || localName == "MTConnectStreams" || localName == "Streams" || localName == "Samples" ||
+                    localName == "DeviceStream" || localName == "ComponentStream" || localName == "Conditions") continue;
+                var category = GuessCategory(element.Parent?.Name.LocalName);
 
                 observations.Add(new MtConnectObservation
                 {
                     DataItemId = dataItemId,
-                    Name = device.Attribute("name")?.Value,
+                    Name = element.Attribute("name")?.Value,
                     // Stream elements name the type in PascalCase (EmergencyStop = EMERGENCY_STOP).
-                    Type = device.Attribute("type")?.Value ?? System.Text.RegularExpressions.Regex.Replace(q, "(?<=[a-z0-9])(?=[A-Z])", "_").ToUpperInvariant(),
+                    Type = element.Attribute("type")?.Value ?? System.Text.RegularExpressions.Regex.Replace(localName, "(?<=[a-z0-9])(?=[A-Z])", "_").ToUpperInvariant(),
                     Category = category,
-                    Timestamp = device.Attribute("timestamp")?.Value,
-                    Sequence = device.Attribute("sequence")?.Value,
+                    Timestamp = element.Attribute("timestamp")?.Value,
+                    Sequence = element.Attribute("sequence")?.Value,
                     // A condition's level (Normal, Warning, Fault, Unavailable) is its element name;
                     // its text is only the message.
-                    Value = category == "CONDITION" ? q.ToUpperInvariant() : device.Value.Trim()
+                    Value = category == "CONDITION" ? localName.ToUpperInvariant() : element.Value.Trim()
                 });
             }
 
