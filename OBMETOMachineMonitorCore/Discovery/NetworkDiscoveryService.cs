@@ -159,10 +159,7 @@ public sealed class NetworkDiscoveryService
         if (hostOrUrl.Contains("://", StringComparison.Ordinal))
             url = hostOrUrl.Trim().TrimEnd('/');
         else
-        {
-            var p = port ?? 5000;
-            url = $"http://{hostOrUrl.Trim()}:{p}";
-        }
+            url = $"http://{hostOrUrl.Trim()}:{port ?? 5000}";
         // This throws UriFormatException for malformed input before any network call is made.
         var uri = new Uri(url);
         using var client = new MtConnectClient(TimeSpan.FromSeconds(8));
