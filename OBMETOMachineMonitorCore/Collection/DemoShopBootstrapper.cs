@@ -219,10 +219,9 @@ public static class DemoShopBootstrapper
             }
             else
             {
-                var snap = LiveMap(seg.State, program, parts, rng);
                 // A non-running segment gets one snapshot 30 s before it ends, so history views
                 // show its state.
-                db.InsertMachineData(m.Id, segEnd.AddSeconds(-30), snap);
+                db.InsertMachineData(m.Id, segEnd.AddSeconds(-30), LiveMap(seg.State, program, parts, rng));
             }
 
             cursor = segEnd;
